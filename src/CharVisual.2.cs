@@ -84,7 +84,7 @@ namespace HiruzenMod
             return t;
         }
 
-        public static CharVisual Build(GameObject model, bool enma, bool display)
+        public static CharVisual Build(GameObject model, bool enma = false, bool display = false)
         {
             // Replace the mesh children: keep the original transforms and their child locator.
             foreach (Renderer r in model.GetComponentsInChildren<Renderer>(true))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using EntityStates;
@@ -382,6 +383,259 @@ namespace HiruzenMod
             mr.enabled = true;
             shown = true;
             CapGlow(glow, a, b, thick);
+        }
+    }
+
+    // Shared effect pieces: the effect prefabs, small textures and materials made in code, and
+    // helpers that build quads, particle systems and flying debris.
+    public static class Fx
+    {
+        public static GameObject Smoke, SlamImpact, CastFlash, StaffHit, Poof, Bolt, WaterBurst, ElectricBurst, AirBlade;
+        // Registered by the content pack, so EffectManager knows every prefab.
+        public static readonly List<EffectDef> Effects = new List<EffectDef>();
+
+        public static void Prepare()
+        {
+            Smoke = Prefab<BurstFx>("HiruzenSmoke", l => { l.smoke = true; l.color = new Color(0.8f, 0.8f, 0.78f, 0.7f); l.size = 1.2f; l.speed = 1.5f; l.last = 1.1f; l.count = 10; });
+            SlamImpact = Prefab<BurstFx>("HiruzenSlamImpact", l => { l.smoke = true; l.color = new Color(0.62f, 0.54f, 0.44f, 0.6f); l.size = 0.4f; l.speed = 1.2f; l.last = 0.9f; l.count = 16; });
+            CastFlash = Prefab<BurstFx>("HiruzenCastFlash", l => { l.size = 0.6f; l.speed = 0.8f; l.last = 0.35f; l.count = 6; });
+            StaffHit = Prefab<BurstFx>("HiruzenStaffHit", l => { l.color = new Color(1f, 0.85f, 0.55f); l.size = 0.3f; l.speed = 6f; l.last = 0.25f; l.count = 10; });
+            Poof = Prefab<PoofFx>("HiruzenPoof");
+            Bolt = Prefab<BoltFx>("HiruzenBolt");
+            WaterBurst = Prefab<WaterBurstFx>("HiruzenWaterBurst");
+            ElectricBurst = Prefab<ElectricBurstFx>("HiruzenElectricBurst");
+            AirBlade = Prefab<AirBladeFx>("HiruzenAirBlade");
+        }
+
+        // An inactive prefab with an EffectComponent and its look. The look scales itself from
+        // the effect data, so the component leaves the scale alone.
+        private static GameObject Prefab<T>(string name, Action<T> set = null) where T : FxBase
+        {
+            var go = new GameObject(name);
+            go.AddComponent<EffectComponent>().applyScale = false;
+            var look = go.AddComponent<T>();
+            set?.Invoke(look);
+            var prefab = PrefabAPI.InstantiateClone(go, name, false);
+            UnityEngine.Object.DestroyImmediate(go);
+            Effects.Add(new EffectDef(prefab));
+            return prefab;
+        }
+
+        // Spawns the effect on the server for every peer.
+        public static void Emit(GameObject prefab, Vector3 origin, float scale, Vector3 start, float genericFloat = 0f, Color? color = null)
+        {
+            EffectManager.SpawnEffect(prefab, Data(origin, scale, start, genericFloat, color), true);
+        }
+
+        // Spawns the effect on this peer only.
+        public static void Local(GameObject prefab, Vector3 origin, float scale, Vector3 start, float genericFloat = 0f, Color? color = null)
+        {
+            EffectManager.SpawnEffect(prefab, Data(origin, scale, start, genericFloat, color), false);
+        }
+
+        private static EffectData Data(Vector3 origin, float scale, Vector3 start, float genericFloat, Color? color)
+        {
+            return new EffectData { origin = origin, scale = scale, start = start, genericFloat = genericFloat, color = color ?? Color.white };
+        }
+
+        private static Texture2D soft, ring, cloud;
+        private static Material glow, smokeMat, alphaSoft, emberRockMat;
+        private static Mesh quad;
+        private static Mesh[] rocks;
+
+        // A white radial falloff, a soft ring and a noisy cloud, 64x64, alpha only.
+        public static Texture2D Soft => soft ? soft : (soft = Tex("FxSoft", (u, v, r) => (1f - r) * (1f - r)));
+        public static Texture2D Ring => ring ? ring : (ring = Tex("FxRing", (u, v, r) => 1f - Mathf.Abs(r - 0.75f) / 0.2f));
+        public static Texture2D Cloud => cloud ? cloud : (cloud = Tex("FxCloud", (u, v, r) => (1f - r) * 2f * Mathf.PerlinNoise(u * 3f + 7f, v * 3f + 7f)));
+
+        private static Texture2D Tex(string name, Func<float, float, float, float> alpha)
+        {
+            const int n = 64;
+            var t = new Texture2D(n, n, TextureFormat.RGBA32, false) { name = name, wrapMode = TextureWrapMode.Clamp };
+            var c = new Color[n * n];
+            for (int y = 0; y < n; y++)
+                for (int x = 0; x < n; x++)
+                {
+                    // u and v run from -1 to 1 across the texture; r is the distance from the
+                    // centre, capped at 1.
+                    float u = x / (n - 1f) * 2f - 1f, v = y / (n - 1f) * 2f - 1f;
+                    c[y * n + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(alpha(u, v, Mathf.Min(1f, Mathf.Sqrt(u * u + v * v)))));
+                }
+            t.SetPixels(c);
+            t.Apply();
+            return t;
+        }
+
+        public static Material Glow => glow ? glow : (glow = Additive(Soft));
+        public static Material SmokeMat => smokeMat ? smokeMat : (smokeMat = AlphaTex(Cloud));
+        public static Material AlphaSoft => alphaSoft ? alphaSoft : (alphaSoft = AlphaTex(Soft));
+
+        // Dark rock with a warm ember glow where the shader has emission.
+        public static Material EmberRockMat
+        {
+            get
+            {
+                if (emberRockMat) return emberRockMat;
+                emberRockMat = new Material(Shader.Find("Hopoo Games/Deferred/Standard") ?? Shader.Find("Standard"));
+                emberRockMat.color = new Color(0.25f, 0.2f, 0.17f);
+                if (emberRockMat.HasProperty("_EmColor"))
+                {
+                    emberRockMat.SetColor("_EmColor", new Color(1f, 0.45f, 0.1f));
+                    emberRockMat.SetFloat("_EmPower", 1.2f);
+                }
+                return emberRockMat;
+            }
+        }
+
+        // A new particle material each call. The legacy particle shaders double the tint, so
+        // half grey leaves the particle colours as given.
+        public static Material Additive(Texture tex) { return Particle("Legacy Shaders/Particles/Additive", tex); }
+        public static Material AlphaTex(Texture tex) { return Particle("Legacy Shaders/Particles/Alpha Blended", tex); }
+
+        private static Material Particle(string shader, Texture tex)
+        {
+            var m = new Material(Shader.Find(shader)) { mainTexture = tex };
+            m.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
+            return m;
+        }
+
+        // A unit quad facing -Z, so a camera's rotation turns it to face that camera.
+        public static GameObject Quad(Transform parent, Material mat, string name)
+        {
+            if (!quad)
+            {
+                quad = new Mesh
+                {
+                    name = "FxQuad",
+                    vertices = new[] { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) },
+                    uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) },
+                    triangles = new[] { 0, 3, 1, 3, 0, 2 }
+                };
+                quad.RecalculateNormals();
+                quad.RecalculateBounds();
+            }
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.AddComponent<MeshFilter>().sharedMesh = quad;
+            var r = go.AddComponent<MeshRenderer>();
+            r.sharedMaterial = mat;
+            r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            return go;
+        }
+
+        // A particle system that emits only when told: no rate, not playing on awake, not
+        // looping. Callers Emit from it, or set a rate and Play it.
+        public static ParticleSystem Particles(Transform parent, Material mat, Color color, float size, float life, float speed, int max)
+        {
+            var go = new GameObject("Particles");
+            go.transform.SetParent(parent, false);
+            var ps = go.AddComponent<ParticleSystem>();
+            var main = ps.main;
+            main.playOnAwake = false;
+            main.loop = false;
+            main.startSize = size;
+            main.startLifetime = life;
+            main.startSpeed = speed;
+            main.startColor = color;
+            main.maxParticles = max;
+            var em = ps.emission;
+            em.rateOverTime = 0f;
+            go.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
+            return ps;
+        }
+
+        // Three lumpy octahedra about a unit across, built once.
+        public static Mesh[] Rocks
+        {
+            get
+            {
+                if (rocks != null) return rocks;
+                // A fixed seed, so the rocks come out the same on every run.
+                var rng = new System.Random(7);
+                int[] tri = { 0, 2, 4, 2, 1, 4, 1, 3, 4, 3, 0, 4, 2, 0, 5, 1, 2, 5, 3, 1, 5, 0, 3, 5 };
+                rocks = new Mesh[3];
+                for (int k = 0; k < rocks.Length; k++)
+                {
+                    var v = new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+                    // Each corner sits between 0.35 and 0.65 from the centre.
+                    for (int i = 0; i < v.Length; i++) v[i] *= 0.35f + 0.3f * (float)rng.NextDouble();
+                    rocks[k] = new Mesh { name = "FxRock" + k, vertices = v, triangles = tri };
+                    rocks[k].RecalculateNormals();
+                    rocks[k].RecalculateBounds();
+                }
+                return rocks;
+            }
+        }
+
+        // Throws count rock pieces out from around a point; each is gone after life seconds.
+        public static void Debris(Vector3 at, float spread, int count, float speed, float size, float life, Material mat = null)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                var go = new GameObject("HiruzenDebris");
+                go.layer = LayerIndex.debris.intVal;
+                go.transform.position = at + UnityEngine.Random.insideUnitSphere * spread;
+                go.transform.rotation = UnityEngine.Random.rotation;
+                go.transform.localScale = Vector3.one * size * UnityEngine.Random.Range(0.15f, 0.35f);
+                go.AddComponent<MeshFilter>().sharedMesh = Rocks[UnityEngine.Random.Range(0, Rocks.Length)];
+                go.AddComponent<MeshRenderer>().sharedMaterial = mat ? mat : EmberRockMat;
+                go.AddComponent<SphereCollider>().radius = 0.5f;
+                var rb = go.AddComponent<Rigidbody>();
+                // Outward and upward, at half to full speed.
+                rb.velocity = (UnityEngine.Random.onUnitSphere + Vector3.up).normalized * speed * UnityEngine.Random.Range(0.5f, 1f);
+                rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 8f;
+                UnityEngine.Object.Destroy(go, life);
+            }
+        }
+
+        // The camera effects turn to face.
+        public static Camera Cam()
+        {
+            if (Camera.main) return Camera.main;
+            foreach (var cr in CameraRigController.readOnlyInstancesList)
+                if (cr && cr.sceneCam) return cr.sceneCam;
+            return null;
+        }
+    }
+
+    // Base of the effect looks. Start reads the data the effect was spawned with and calls
+    // Begin, which sets life; the effect object is destroyed when its life runs out.
+    public abstract class FxBase : MonoBehaviour
+    {
+        protected EffectData data;
+        protected float life = 1f;
+        private float born;
+
+        // Seconds since the effect began.
+        protected float Age => Time.time - born;
+
+        private void Start()
+        {
+            data = GetComponent<EffectComponent>().effectData;
+            born = Time.time;
+            Begin();
+            Destroy(gameObject, life);
+        }
+
+        protected abstract void Begin();
+    }
+
+    // The look of the plain effects (smoke, slam impact, cast flash, staff hit): one burst of
+    // particles sized by data.scale and tinted by data.color.
+    public sealed class BurstFx : FxBase
+    {
+        public bool smoke;
+        public Color color = Color.white;
+        public float size = 1f, speed = 1f, last = 0.5f;
+        public int count = 8;
+
+        protected override void Begin()
+        {
+            life = last + 0.1f;
+            float k = data.scale;
+            var ps = Fx.Particles(transform, smoke ? Fx.SmokeMat : Fx.Glow, color * data.color, size * k, last, speed * k, count);
+            var sh = ps.shape; sh.shapeType = ParticleSystemShapeType.Sphere; sh.radius = 0.2f * k;
+            ps.Emit(count);
         }
     }
 }

@@ -75,7 +75,7 @@ namespace HiruzenMod
             return null;
         }
 
-        void Start() { transform.position = center; }
+        void Start() { transform.position = center; gameObject.AddComponent<GaleLook>().zone = this; }
 
         void FixedUpdate()
         {

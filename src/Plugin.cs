@@ -98,7 +98,7 @@ public sealed class Plugin : BaseUnityPlugin {
         // it exists only locally.
         Display=PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay"),"HiruzenDisplay",false);
         var display=Display.GetComponentInChildren<CharacterModel>(true);
-        CharVisual.Build(display?display.gameObject:Display,remote:true);
+        CharVisual.Build(display?display.gameObject:Display,display:true);
         // Inherited animators are disabled and cleared so they cannot drive the rebuilt display
         // model.
         foreach(var animator in Display.GetComponentsInChildren<Animator>(true)){

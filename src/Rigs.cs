@@ -67,7 +67,7 @@ namespace HiruzenMod
 
         /// Clone a rig root. The template is built on first use, hidden and
         /// kept across scene loads so teardown destroys only the clone.
-        public static GameObject Instantiate(string role, Transform parent)
+        public static GameObject Instantiate(string role, Transform parent = null)
         {
             GameObject template;
             if (!templates.TryGetValue(role, out template))

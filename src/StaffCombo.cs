@@ -122,6 +122,14 @@ namespace HiruzenMod
         }
     }
 
+    /// One evaluated staff pose: the segment a→b, the grip between the hands, the striking tip,
+    /// and the thickness and extension used.
+    public struct StaffSample
+    {
+        public Vector3 a, b, grip, tip;
+        public float thick, extension;
+    }
+
     /// Hiruzen's primary attack: cmb05 (stage 0), cmb10 (stage 1), cmb17 thrust
     /// aimed at the crosshair (stage 2), cma04 overhead slam (stage 3, roll-blended
     /// orbit). Holding the key chains the stages; a stored empower turns the
@@ -292,8 +300,8 @@ namespace HiruzenMod
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            // Any form change cancels the combo.
-            if (isAuthority && controller && controller.CurrentForm != EnmaController.EnmaForm.None)
+            // Leaving staff form cancels the combo.
+            if (isAuthority && controller && controller.CurrentForm != EnmaController.Form.Staff)
             { outer.SetNextStateToMain(); return; }
             UpdatePitch();
             float f = Mathf.Clamp01(fixedAge / duration);
@@ -349,7 +357,7 @@ namespace HiruzenMod
                 // Holding the key at the end chains to the next stage. Stage 3, a released key or
                 // a form change ends the combo.
                 if (stage < 3 && inputBank.skill1.down && controller
-                    && controller.CurrentForm == EnmaController.EnmaForm.None)
+                    && controller.CurrentForm == EnmaController.Form.Staff)
                     outer.SetNextState(new StaffCombo { stage = stage + 1 });
                 else
                     outer.SetNextStateToMain();

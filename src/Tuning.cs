@@ -39,6 +39,7 @@ namespace HiruzenMod
                 new ConfigDescription("Most downward diagonal (degrees) that keeps him on the wall.",
                     new AcceptableValueRange<float>(-30f, 0f)));
             Verbose = c.Bind("Debug", "Verbose log", false, "Extra log lines for troubleshooting.");
+            if (Verbose.Value) Combat.Trace = s => Plugin.Log.LogInfo(s);
         }
     }
 }

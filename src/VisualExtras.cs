@@ -211,6 +211,9 @@ namespace HiruzenMod
         }
     }
 
+    // The five elements, in SkillSetup's index order.
+    public enum Element { Water, Lightning, Wind, Fire, Earth }
+
     // One ability in the secondary slot, five elements behind it. The active
     // element is set on the server and synced; the owner predicts its own press
     // for a moment. The slot wears the current element's proxy skill def and

@@ -34,7 +34,7 @@ namespace HiruzenMod {
             if (CharVisual.CastHold) StartAimMode(1.2f, false); // torso holds the wind at aim, not forward
             var cv = CharVisual.Find(characterBody);
             if (cv) { g = new Gesture { clip = "sptypespt01", startF = 4, endF = 30, duration = Duration, holdUpper = CharVisual.CastHold }; cv.PlayGesture(g); }
-            Snd.Voice(characterBody, "Wind");
+            Snd.Voice(characterBody, "Wind", 1f);
             Snd.Sfx("S_Wind", gameObject);
             if (NetworkServer.active) { GaleZone.Spawn(characterBody, characterBody.footPosition); seed = (uint)Random.Range(1, 100000); }
         }

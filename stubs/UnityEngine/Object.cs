@@ -69,6 +69,7 @@ namespace UnityEngine
             t.gameObject = this;
             components.Add(t);
             Engine.Objects.Add(this);
+            Engine.Sync(this);
             foreach (var type in types) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
         internal GameObject(string name, Transform t)
