@@ -12,52 +12,42 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
 
         public GameObject gameObject => outer.gameObject;
-        public Transform transform => outer.transform;
         /// <summary>The host owns every object it runs, so its states have authority.</summary>
         public bool isAuthority => !outer.networkIdentity || outer.networkIdentity.hasAuthority;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public T GetComponent<T>() => outer.GetComponent<T>();
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
 
-    /// <summary>A state of a character: the body's stats as they were on entry, its aim and crit rolls.</summary>
+    /// <summary>A state of a character: its attack speed as it was on entry, its aim and crit rolls.</summary>
     public class BaseState : EntityState
     {
-        protected float damageStat, attackSpeedStat = 1f, critStat, moveSpeedStat;
+        protected float attackSpeedStat = 1f;
 
         public override void OnEnter()
         {
-            var body = characterBody;
-            if (!body) return;
-            damageStat = body.damage;
-            attackSpeedStat = body.attackSpeed;
-            critStat = body.crit;
-            moveSpeedStat = body.moveSpeed;
+            if (characterBody) attackSpeedStat = characterBody.attackSpeed;
         }
 
-        public Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
+        public Ray GetAimRay() => inputBank.GetAimRay();
 
-        /// <summary>Faces the body along the aim for the duration (at once when snapping).</summary>
+        /// <summary>Turns the body to the aim at once and keeps it facing the aim for the duration.</summary>
         protected void StartAimMode(float duration = 2f, bool snap = false)
         {
             if (characterBody) characterBody.SetAimTimer(duration);
-            if (snap && characterDirection) characterDirection.forward = GetAimRay().direction;
+            if (characterDirection) characterDirection.forward = GetAimRay().direction;
         }
 
         protected bool RollCrit() => characterBody && characterBody.RollCrit();
@@ -103,7 +93,7 @@ namespace EntityStates
         /// its own input bank here, which is how its keys (X and C by default) reach them.</summary>
         void PerformInputs(InputBankTest input)
         {
-            var slots = skillLocator;
+            var slots = GetComponent<SkillLocator>();
             if (slots)
             {
                 Perform(slots.primary, ref input.skill1);

@@ -30,4 +30,13 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Frozen;
     }
     public class ShockState : StunState { }
+    /// <summary>A body's first state: hands its machine to the main state on the first step.</summary>
+    public class SpawnState : BaseState
+    {
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            outer.SetNextStateToMain();
+        }
+    }
 }

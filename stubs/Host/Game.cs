@@ -76,9 +76,11 @@ namespace Host
         static BodyIndex SurvivorBody => BodyCatalog.FindBodyIndex(Survivor.bodyPrefab);
         static LocalUser User => LocalUserManager.GetFirstLocalUser();
 
+        static readonly Dictionary<string, UserProfile> profiles = new Dictionary<string, UserProfile>();
+        /// <summary>Signs a local user in with the named profile, made fresh (default keys) the first time in a session.</summary>
         public static void SignIn(string name, uint? skin)
         {
-            var profile = new UserProfile(name);
+            if (!profiles.TryGetValue(name, out var profile)) profiles[name] = profile = new UserProfile(name);
             if (skin.HasValue) profile.loadout.bodyLoadoutManager.SetSkinIndex(SurvivorBody, skin.Value);
             LocalUserManager.SignIn(profile);
         }
@@ -206,7 +208,7 @@ namespace Host
         }
         public static void Press(KeyCode k) => Devices.Held.Add(k);
         public static void Release(KeyCode k) => Devices.Held.Remove(k);
-        public static void Tap(KeyCode k) { Press(k); Step(); Release(k); }
+        public static void Tap(KeyCode k) { Press(k); Step(); Release(k); Step(); }
 
         public static CharacterBody Find(string name) => name.Equals("player", StringComparison.OrdinalIgnoreCase) ? Player
             : CharacterBody.readOnlyInstancesList.FirstOrDefault(b => b && b.name == name)
@@ -229,6 +231,8 @@ namespace Host
             s.Append(" hp=").Append(F(b.healthComponent.health)).Append('/').Append(F(b.healthComponent.fullHealth));
             s.Append(" armor=").Append(F(b.armor)).Append(" pos=").Append(b.footPosition.ToString("F1"));
             s.Append(" buffs=[").Append(string.Join(", ", b.ActiveBuffs().Select(x => x.name + (x.count > 1 ? "x" + x.count : "") + (x.seconds > 0 ? " " + F(x.seconds) + "s" : "")))).Append(']');
+            var items = Enumerable.Range(0, ItemCatalog.itemCount).Select(i => (ItemIndex)i).Where(i => b.inventory && b.inventory.GetItemCount(i) > 0).ToList();
+            if (items.Count > 0) s.Append(" items=[").Append(string.Join(", ", items.Select(i => ItemCatalog.GetItemDef(i).name + "x" + b.inventory.GetItemCount(i)))).Append(']');
             var state = EntityStateMachine.FindByCustomName(b.gameObject, "Body")?.state;
             if (state != null) s.Append(" state=").Append(state.GetType().Name);
             var ai = b.master ? b.master.GetComponent<BaseAI>() : null;

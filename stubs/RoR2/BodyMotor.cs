@@ -28,7 +28,8 @@ namespace RoR2
             rootMotion = Vector3.zero;
             bool was = isGrounded;
             isGrounded = kcm.Move(delta, ref velocity, IsColliderValidForCollisions);
-            if (!isGrounded) return;
+            // Leaving the ground spends the ground jump, so only the extra jumps are left in the air.
+            if (!isGrounded) { if (was && jumpCount == 0) jumpCount = 1; return; }
             if (velocity.y < 0) velocity.y = 0;
             if (was) return;
             jumpCount = 0;

@@ -44,12 +44,10 @@ namespace RoR2
     [DefaultExecutionOrder(-100)]
     public class PlayerCharacterMasterController : NetworkBehaviour
     {
-        public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master ? master.GetBody() : null;
-
         void FixedUpdate()
         {
-            var b = body;
+            var master = GetComponent<CharacterMaster>();
+            var b = master ? master.GetBody() : null;
             var input = b ? b.inputBank : null;
             if (!input) return;
             var player = LocalUserManager.GetFirstLocalUser()?.inputPlayer;

@@ -40,7 +40,7 @@ namespace RoR2
             switch (path)
             {
                 case Bodies + "CommandoBody": go = Body("CommandoBody", 0.5f, 1.8f, 110, 33, 7, false); break;
-                case Bodies + "BeetleBody": go = Body("BeetleBody", 0.8f, 1.8f, 80, 24, 6, true); break;
+                case Bodies + "BeetleBody": go = Body("BeetleBody", 0.8f, 1.8f, 300, 90, 5, true); go.GetComponent<CharacterBody>().baseDamage = 3; break;
                 case "Prefabs/CharacterDisplays/CommandoDisplay":
                     go = New("CommandoDisplay", Holder, Vector3.zero);
                     Model(New("mdlCommando", go.transform, Vector3.zero), 1.8f);
@@ -75,6 +75,7 @@ namespace RoR2
             skills.utility = Skill(go, name + "Utility");
             skills.special = Skill(go, name + "Special");
             var main = Machine(go, "Body", typeof(GenericCharacterMain));
+            main.initialStateType = new SerializableEntityStateType(typeof(SpawnState));
             var weapon = Machine(go, "Weapon", typeof(Idle));
             go.AddComponent<NetworkStateMachine>().stateMachines = new[] { main, weapon };
             var death = go.AddComponent<CharacterDeathBehavior>();

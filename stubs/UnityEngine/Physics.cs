@@ -149,12 +149,11 @@ namespace UnityEngine
         internal static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        /// <summary>Stored only: queries do not honour it (as in Unity); a mover may ask CollisionIgnored.</summary>
+        /// <summary>Stored only: queries do not honour it (nor do Unity's), and nothing is simulated.</summary>
         public static void IgnoreCollision(Collider collider1, Collider collider2)
         {
             if (collider1 && collider2) ignored.Add((collider1, collider2));
         }
-        internal static bool CollisionIgnored(Collider a, Collider b) => ignored.Contains((a, b)) || ignored.Contains((b, a));
 
         static List<Collider> Live(int mask, QueryTriggerInteraction q)
         {
@@ -187,8 +186,6 @@ namespace UnityEngine
         /// <summary>Colliders the sphere overlaps at the start are not reported.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Nearest(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         /// <summary>Colliders the sphere overlaps at the start come back with distance 0, point = origin, normal = -direction.</summary>
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();

@@ -34,11 +34,11 @@ namespace RoR2
         public int stock;
         public float rechargeStopwatch, cooldownScale = 1f, flatCooldownReduction;
 
+        internal CharacterBody characterBody;
         readonly List<(object source, SkillDef def, SkillOverridePriority priority)> overrides = new List<(object, SkillDef, SkillOverridePriority)>();
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef baseSkill { get; private set; }
         public SkillDef skillDef { get; private set; }
-        public CharacterBody characterBody { get; private set; }
         public int bonusStockFromBody { get; private set; }
         public int maxStock => skillDef ? skillDef.GetMaxStock(this) + bonusStockFromBody : 0;
 
@@ -51,7 +51,7 @@ namespace RoR2
             uint variant = _skillFamily.defaultVariantIndex;
             var loadout = characterBody && characterBody.master ? characterBody.master.loadout : null;
             if (loadout != null)
-                variant = (uint)loadout.bodyLoadoutManager.GetSkillVariant(characterBody.bodyIndex, Array.IndexOf(GetComponents<GenericSkill>(), this));
+                variant = loadout.bodyLoadoutManager.GetSkillVariant(characterBody.bodyIndex, Array.IndexOf(GetComponents<GenericSkill>(), this));
             baseSkill = _skillFamily.variants[variant < _skillFamily.variants.Length ? variant : _skillFamily.defaultVariantIndex].skillDef;
             Refresh();
             stock = maxStock;
@@ -138,8 +138,6 @@ namespace RoR2
             if (nextState != null) SetState(nextState);
             state?.FixedUpdate();
         }
-
-        void Update() => state?.Update();
 
         void OnDestroy() => state?.OnExit();
 
