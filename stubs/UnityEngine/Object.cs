@@ -35,7 +35,6 @@ namespace UnityEngine
             var go = o as GameObject ?? (o as Component)?.gameObject;
             if (go) go.transform.root.gameObject.dontDestroy = true;
         }
-        public static T FindObjectOfType<T>() where T : Object => Engine.Behaviours().OfType<T>().FirstOrDefault();
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false, null, null);

@@ -165,30 +165,30 @@ namespace UnityEngine
         }
 
         // ---- rays and sphere casts ----
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+            => Cast(origin, direction, 0f, maxDistance, layerMask, qti, false).Count > 0;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+            => Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, qti, false), out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, qti);
         /// <summary>Fills results (unordered) up to its length; returns the count.</summary>
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction qti)
         {
-            var hits = Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false);
+            var hits = Cast(ray.origin, ray.direction, 0f, maxDistance, layerMask, qti, false);
             int n = Math.Min(hits.Count, results.Length);
             hits.CopyTo(0, results, 0, n);
             return n;
         }
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction qti)
+            => Raycast(start, end - start, (end - start).magnitude, layerMask, qti);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction qti)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, qti);
         /// <summary>Colliders the sphere overlaps at the start are not reported.</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+            => Nearest(Cast(origin, direction, radius, maxDistance, layerMask, qti, false), out hitInfo);
         /// <summary>Colliders the sphere overlaps at the start come back with distance 0, point = origin, normal = -direction.</summary>
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+            => Cast(ray.origin, ray.direction, radius, maxDistance, layerMask, qti, true).ToArray();
 
         static bool Nearest(List<RaycastHit> hits, out RaycastHit hit)
         {
@@ -275,20 +275,20 @@ namespace UnityEngine
         }
 
         // ---- overlaps ----
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlap(new Shape(position, Quaternion.identity, Vector3.zero, radius), layerMask, queryTriggerInteraction), results);
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlapping(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlap(new Shape(center, orientation, Collider.Abs(halfExtents), 0f), layerMask, queryTriggerInteraction), results);
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlapping(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction qti)
+            => Fill(Overlap(new Shape(position, Quaternion.identity, Vector3.zero, radius), layerMask, qti), results);
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction qti)
+            => Fill(Overlapping(point0, point1, radius, layerMask, qti), results);
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask, QueryTriggerInteraction qti)
+            => Fill(Overlap(new Shape(center, orientation, Collider.Abs(halfExtents), 0f), layerMask, qti), results);
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction qti)
+            => Overlapping(start, end, radius, layerMask, qti).Length > 0;
 
         /// <summary>The colliders (enabled, active, in the mask, triggers by the rule) that overlap the world-space
         /// capsule from point0 to point1 with the given radius.</summary>
-        internal static Collider[] Overlapping(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        internal static Collider[] Overlapping(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction qti)
             => Overlap(new Shape((point0 + point1) * 0.5f, Quaternion.FromToRotation(Vector3.up, point1 - point0),
-                new Vector3(0f, (point1 - point0).magnitude * 0.5f, 0f), radius), layerMask, queryTriggerInteraction);
+                new Vector3(0f, (point1 - point0).magnitude * 0.5f, 0f), radius), layerMask, qti);
 
         static Collider[] Overlap(Shape q, int mask, QueryTriggerInteraction qti)
         {
