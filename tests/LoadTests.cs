@@ -24,6 +24,14 @@ public class LoadTests
         Assert.Equal("HiruzenEnmaBody", BodyCatalog.GetBodyPrefab((BodyIndex)int.Parse(ready.Groups[2].Value)).name);
         Assert.Equal(Plugin.Skills.Count, int.Parse(ready.Groups[3].Value));
         Assert.DoesNotContain(boot, l => l.Contains("HIRUZEN_WARM"));
+        Assert.Contains(Plugin.Survivor, SurvivorCatalog.survivorDefs);
+        Assert.Subset(new HashSet<UnityEngine.GameObject>(MasterCatalog.masterPrefabs), new HashSet<UnityEngine.GameObject> { Plugin.Master, Plugin.EnmaMaster });
+        Assert.Subset(new HashSet<RoR2.Skills.SkillDef>(SkillCatalog.skillDefs), new HashSet<RoR2.Skills.SkillDef>(Plugin.Skills));
+        Assert.Subset(new HashSet<RoR2.Skills.SkillFamily>(SkillCatalog.skillFamilies), new HashSet<RoR2.Skills.SkillFamily>(Plugin.Families));
+        Assert.Equal(Plugin.Soaked, BuffCatalog.buffDefs[(int)Plugin.Soaked.buffIndex]);
+        Assert.Subset(new HashSet<UnityEngine.GameObject>(EffectCatalog.effectDefs.Select(e => e.prefab)), new HashSet<UnityEngine.GameObject>(Fx.Effects.Select(e => e.prefab)));
+        Assert.Subset(new HashSet<UnityEngine.GameObject>(RoR2.ContentManagement.ContentManager.networkPrefabs), new HashSet<UnityEngine.GameObject>(Plugin.NetworkPrefabs));
+        Assert.Subset(new HashSet<Type>(EntityStateCatalog.stateTypes), new HashSet<Type>(Plugin.StateTypes));
         Assert.Empty(Game.Exceptions);
         var run = Play.Do("run");
         Assert.Equal(140f, Play.Player.maxHealth);

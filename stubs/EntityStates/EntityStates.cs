@@ -162,5 +162,5 @@ namespace EntityStates
         internal EntityState Instantiate() => (EntityState)Activator.CreateInstance(stateType);
     }
 
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Death = 6 }
 }

@@ -44,6 +44,6 @@ namespace R2API.Utils
     {
         public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness) { }
     }
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
+    public enum VersionStrictness { EveryoneNeedSameModVersion = 1 }
 }

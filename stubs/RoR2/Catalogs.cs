@@ -28,7 +28,6 @@ namespace RoR2
             var body = bodyObject.GetComponent<CharacterBody>();
             return body && GetBodyPrefab(body.bodyIndex) ? body.bodyIndex : BodyIndex.None;
         }
-        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)prefabs.FindIndex(p => p.name == bodyName);
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < prefabs.Count ? prefabs[(int)bodyIndex] : null;
         /// <summary>The prefab's skill slots in component order; a slot's position here is its loadout slot index.</summary>
         public static GenericSkill[] GetBodyPrefabSkillSlots(BodyIndex bodyIndex)
@@ -200,9 +199,7 @@ namespace RoR2
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1, genericFloat;
-        public uint genericUInt;
         public Color32 color = new Color32(255, 255, 255, 255);
-        public GameObject rootObject;
         internal EffectData Clone() => (EffectData)MemberwiseClone();
     }
     public class EffectComponent : MonoBehaviour
@@ -214,14 +211,11 @@ namespace RoR2
     /// <summary>A camera shake source; the object lives for the shake's duration.</summary>
     public class ShakeEmitter : MonoBehaviour
     {
-        public Wave wave;
-        public float duration, radius;
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool scaleShakeRadiusWithLocalScale)
         {
             var go = new GameObject("ShakeEmitter");
             go.transform.position = position;
             var s = go.AddComponent<ShakeEmitter>();
-            s.wave = wave; s.duration = duration; s.radius = radius;
             Destroy(go, duration);
             return s;
         }

@@ -12,7 +12,7 @@ namespace RoR2
 {
     public class CharacterBody : NetworkBehaviour
     {
-        [Flags] public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1 }
+        [Flags] public enum BodyFlags : uint { IgnoreFallDamage = 1 }
 
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instances.AsReadOnly();
@@ -42,8 +42,8 @@ namespace RoR2
         public float acceleration { get; private set; }
         public float jumpPower { get; private set; }
         public int maxJumpCount { get; private set; }
-        public float attackSpeed { get; private set; } = 1;
-        public float crit { get; private set; } = 1;
+        public float attackSpeed { get; } = 1;
+        public float crit { get; } = 1;
         public bool isSprinting { get => sprinting; set { if (sprinting != value) { sprinting = value; MarkAllStatsDirty(); } } }
         internal bool aiming => aimTimer > 0;
 
@@ -195,7 +195,7 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => 1 << intVal;
-        public static readonly LayerIndex defaultLayer = new LayerIndex { intVal = 0 }, world = new LayerIndex { intVal = 8 },
+        public static readonly LayerIndex world = new LayerIndex { intVal = 8 },
             debris = new LayerIndex { intVal = 9 }, projectile = new LayerIndex { intVal = 10 },
             entityPrecise = new LayerIndex { intVal = 11 }, collideWithCharacterHullOnly = new LayerIndex { intVal = 12 };
     }

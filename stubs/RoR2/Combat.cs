@@ -9,7 +9,7 @@ namespace RoR2
 {
     [Flags] public enum DamageType : uint { Generic = 0, Stun1s = 1, Shock5s = 2, Freeze2s = 4, IgniteOnHit = 8, ApplyMercExpose = 16, FallDamage = 32 }
     public enum DamageTypeExtended : ulong { Generic = 0 }
-    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
+    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Special = 8 }
     public struct DamageTypeCombo
     {
         public DamageType damageType;
@@ -138,7 +138,7 @@ namespace RoR2
     /// <summary>Damage over time on one victim: each dot ticks its attacker's share every half second until it runs out.</summary>
     public class DotController : NetworkBehaviour
     {
-        public enum DotIndex { None = -1, Burn }
+        public enum DotIndex { Burn }
         const float Interval = 0.5f;
         readonly List<(GameObject attacker, float damage, float until)> dots = new List<(GameObject, float, float)>();
         float timer;

@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 namespace RoR2
 {
     public enum ItemIndex { None = -1 }
-    public enum ItemTag { Any }
+    public enum ItemTag { }
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;

@@ -15,7 +15,6 @@ namespace RoR2
         public string fileName;
         public readonly Loadout loadout = new Loadout();
         public readonly KeyboardMap keyboardMap = new KeyboardMap();
-        internal bool saveRequested;
         /// <summary>A fresh profile: the default loadout and the game's default keys, the extra skills on theirs.</summary>
         internal UserProfile(string name)
         {
@@ -27,8 +26,8 @@ namespace RoR2
                 keyboardMap.CreateElementMap(extra.ActionId, Pole.Positive, (KeyCode)extra.DefaultKeyboardMap.keyboardKeyCode, ModifierKeyFlags.None);
         }
         public void CopyLoadout(Loadout dest) => loadout.Copy(dest);
-        public void SetLoadout(Loadout newLoadout) { newLoadout.Copy(loadout); RequestEventualSave(); }
-        public void RequestEventualSave() => saveRequested = true;
+        public void SetLoadout(Loadout newLoadout) => newLoadout.Copy(loadout);
+        public void RequestEventualSave() { }
     }
 
     public class LocalUser

@@ -125,8 +125,6 @@ namespace UnityEngine
         public float time, speed = 1f, weight;
         public bool enabled;
         public WrapMode wrapMode { get => wrap == WrapMode.Default ? clip.wrapMode : wrap; set => wrap = value; }
-        public float length => clip.length;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         internal void Stop() { enabled = false; weight = 0f; time = 0f; fadeTo = -1f; }
         public static implicit operator bool(AnimationState s) => s != null;
     }
@@ -167,8 +165,6 @@ namespace UnityEngine
             m_Names.Add(newName);
         }
 
-        public bool isPlaying => States().Any(s => s.enabled);
-        public bool IsPlaying(string name) => this[name]?.enabled == true;
         public bool Play(string name)
         {
             var s = this[name];

@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, aspect = 16f / 9f;
+        public float fieldOfView = 60f, aspect = 16f / 9f;
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main => Engine.Behaviours().OfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
         /// <summary>Perspective projection: x and y run 0..1 across the view, z is the depth along the camera's forward.</summary>

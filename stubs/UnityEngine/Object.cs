@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void Destroy(Object o) => Engine.Destroy(o, 0f);
         public static void Destroy(Object o, float t) => Engine.Destroy(o, t);
         public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
-        public static void DestroyImmediate(Object o, bool allowAssets) => Engine.DestroyNow(o);
         public static void DontDestroyOnLoad(Object o)
         {
             var go = o as GameObject ?? (o as Component)?.gameObject;
@@ -59,7 +58,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] types)
         {
@@ -80,7 +78,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => !destroyed && m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -101,13 +98,9 @@ namespace UnityEngine
             foreach (var c in components) if (c && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(c => c && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string t) => tag == t;
     }
 
     public class Component : Object
@@ -116,29 +109,22 @@ namespace UnityEngine
         public GameObject gameObject { get => go; internal set => go = value; }
         public Transform transform => go ? go.transform : null;
         public override string name { get => go ? go.name : base.name; set { if (go) go.name = value; else base.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             foreach (var t in transform.Walk(includeInactive))
                 foreach (var c in t.go.components) if (c && c is T r) return r;
             return default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             foreach (var t in transform.Walk(includeInactive))
                 foreach (var c in t.go.components) if (c && c is T r) list.Add(r);
             return list.ToArray();
         }
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (var t = transform; t != null; t = t.parent)
             {
@@ -146,14 +132,6 @@ namespace UnityEngine
                 foreach (var c in t.go.components) if (c && c is T r) return r;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.go.activeInHierarchy)
-                    foreach (var c in t.go.components) if (c && c is T r) list.Add(r);
-            return list.ToArray();
         }
         public bool CompareTag(string t) => go.tag == t;
     }
@@ -170,10 +148,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => m_Enabled && go && go.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class ScriptableObject : Object
     {
@@ -213,10 +188,7 @@ namespace UnityEngine
             m_Parent.children.Remove(this);
             m_Parent.children.Insert(Mathf.Clamp(i, 0, m_Parent.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this) return;
@@ -254,7 +226,6 @@ namespace UnityEngine
             get => m_Parent != null ? m_Parent.rotation * m_LocalRotation : m_LocalRotation;
             set => m_LocalRotation = (m_Parent != null ? Quaternion.Inverse(m_Parent.rotation) * value : value).normalized;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -271,13 +242,7 @@ namespace UnityEngine
             return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Translate(Vector3 d) => position += rotation * d;
 
         public bool IsChildOf(Transform p)
         {
@@ -327,14 +292,11 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)Engine.Clock.Elapsed.TotalSeconds;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
     public static class Debug
     {
-        public static void Log(object m) => Engine.Print("[Info   : Unity] " + m);
         public static void LogWarning(object m) => Engine.Print("[Warning: Unity] " + m);
         public static void LogError(object m) => Engine.Print("[Error  : Unity] " + m);
         public static void LogException(Exception e) { Engine.Exceptions.Add(e); Engine.Print("[Error  : Unity] " + e); }

@@ -25,7 +25,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { two = true; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float f) => new MinMaxCurve(f);
             /// <summary>The value at normalized time t; lerp picks between the two constants.</summary>
             internal float Evaluate(float t, float lerp) => curve != null ? curveMultiplier * curve.Evaluate(t) : two ? Mathf.Lerp(constantMin, constantMax, lerp) : constantMax;
@@ -168,8 +167,6 @@ namespace UnityEngine
         }
         void IActivation.Destroyed() => live.Remove(this);
 
-        public bool isPlaying => playing;
-        public bool isStopped => !playing && particles.Count == 0;
         public int particleCount => particles.Count;
 
         IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };
@@ -285,11 +282,8 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4 }
-
     public class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode;
         public float maxParticleSize = 0.5f, minParticleSize;
         public Material trailMaterial;
     }

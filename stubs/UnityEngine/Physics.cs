@@ -11,7 +11,6 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         bool listed;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => World().Bounds;
         public Vector3 ClosestPoint(Vector3 position) => World().Closest(position);
 
@@ -25,7 +24,7 @@ namespace UnityEngine
             listed = on;
             if (on) Physics.colliders.Add(this); else Physics.colliders.Remove(this);
         }
-        void IActivation.Destroyed() => Physics.ignored.RemoveWhere(p => ReferenceEquals(p.Item1, this) || ReferenceEquals(p.Item2, this));
+        void IActivation.Destroyed() { }
         internal static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
     }
 
@@ -42,11 +41,10 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public float radius = 0.5f;
-        public Vector3 center;
         internal override Shape World(Vector3 p, Quaternion q)
         {
-            Vector3 s = transform.lossyScale, a = Abs(s);
-            return new Shape(p + q * Vector3.Scale(s, center), q, Vector3.zero, Math.Abs(radius) * Mathf.Max(a.x, Mathf.Max(a.y, a.z)));
+            Vector3 a = Abs(transform.lossyScale);
+            return new Shape(p, q, Vector3.zero, Math.Abs(radius) * Mathf.Max(a.x, Mathf.Max(a.y, a.z)));
         }
     }
 
@@ -91,11 +89,10 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum QueryTriggerInteraction { Ignore = 1, Collide = 2 }
+    public enum CollisionDetectionMode { ContinuousSpeculative = 3 }
 
     /// <summary>World geometry of a collider or query: an oriented box core (centre c, unit axes x y z, half
     /// extents h; a point or a segment when extents are zero) grown by radius r.</summary>
@@ -146,14 +143,10 @@ namespace UnityEngine
     public static class Physics
     {
         internal static readonly List<Collider> colliders = new List<Collider>();
-        internal static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        /// <summary>Stored only: queries do not honour it (nor do Unity's), and nothing is simulated.</summary>
-        public static void IgnoreCollision(Collider collider1, Collider collider2)
-        {
-            if (collider1 && collider2) ignored.Add((collider1, collider2));
-        }
+        /// <summary>Queries do not honour it (nor do Unity's), and nothing is simulated.</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2) { }
 
         static List<Collider> Live(int mask, QueryTriggerInteraction q)
         {
@@ -321,19 +314,17 @@ namespace UnityEngine
         {
             if (!a.Segment(out var p, out var q))
             {
-                if (!b.Segment(out _, out _)) return -Sat(a, b, out _) - a.r - b.r;
+                if (!b.Segment(out _, out _)) return -Sat(a, b) - a.r - b.r;
                 (a, b) = (b, a);
                 a.Segment(out p, out q);
             }
             var m = Vector3.LerpUnclamped(p, q, Nearest(p, q, b));
             return (m - b.Core(m)).magnitude - a.r - b.r;
         }
-        /// <summary>Separating axes of two core boxes: the smallest overlap (negative when apart) and the
-        /// direction that moves a out of b by it.</summary>
-        static float Sat(Shape a, Shape b, out Vector3 push)
+        /// <summary>Separating axes of two core boxes: the smallest overlap (negative when apart).</summary>
+        static float Sat(Shape a, Shape b)
         {
             float best = float.PositiveInfinity;
-            push = Vector3.up;
             var d = a.c - b.c;
             for (int i = 0; i < 15; i++)
             {
@@ -341,36 +332,9 @@ namespace UnityEngine
                 if (n.sqrMagnitude < 1e-8f) continue;
                 n = n.normalized;
                 float s = Vector3.Dot(d, n), o = a.Half(n) + b.Half(n) - Math.Abs(s);
-                if (o < best) { best = o; push = s >= 0f ? n : -n; }
+                if (o < best) best = o;
             }
             return best;
-        }
-
-        /// <summary>Direction and distance to move a (posed at positionA, rotationA) out of b (posed at positionB,
-        /// rotationB); false when they do not overlap.</summary>
-        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        {
-            Shape a = colliderA.World(positionA, rotationA), b = colliderB.World(positionB, rotationB);
-            float sign = 1f;
-            direction = Vector3.zero; distance = 0f;
-            if (!a.Segment(out _, out _) && b.Segment(out _, out _)) { (a, b) = (b, a); sign = -1f; }
-            float rr = a.r + b.r;
-            if (a.Segment(out var p, out var q))
-            {
-                var m = Vector3.LerpUnclamped(p, q, Nearest(p, q, b));
-                var v = m - b.Core(m);
-                float g = v.magnitude;
-                if (g > 1e-4f)
-                {
-                    if (g >= rr) return false;
-                    direction = v / g * sign; distance = rr - g;
-                    return true;
-                }
-            }
-            float o = Sat(a, b, out var n) + rr;
-            if (o <= 0f) return false;
-            direction = n * sign; distance = o;
-            return true;
         }
     }
 }

@@ -11,26 +11,15 @@ namespace UnityEngine
         [SerializeField] internal Material[] m_Materials = new Material[1];
         [SerializeField] internal bool m_Enabled = true;
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
-        bool instanced;
         readonly Dictionary<string, object> block = new Dictionary<string, object>();
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material sharedMaterial
         {
             get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; instanced = false; }
+            set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; }
         }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        /// <summary>This renderer's own copy of its first material, made on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!instanced && sharedMaterial) { m_Materials[0] = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" }; instanced = true; }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
-        }
+        public Material[] sharedMaterials => (Material[])m_Materials.Clone();
         /// <summary>World bounding box; a plain renderer covers its transform's position.</summary>
         public Bounds bounds => WorldBounds();
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
@@ -150,17 +139,12 @@ namespace UnityEngine
         public void SetColor(string p, Color c) => values[p] = c;
         public Color GetColor(string p) => Get<Color>(p);
         public void SetFloat(string p, float f) => values[p] = f;
-        public float GetFloat(string p) => Get<float>(p);
         public void SetInt(string p, int i) => values[p] = (float)i;
-        public int GetInt(string p) => (int)Get<float>(p);
-        public void SetVector(string p, Vector4 v) => values[p] = v;
-        public Vector4 GetVector(string p) => Get<Vector4>(p);
         public void SetTexture(string p, Texture t) => values[p] = t;
         public Texture GetTexture(string p) => Get<Texture>(p);
         public Color color { get => values.ContainsKey("_Color") ? GetColor("_Color") : Color.white; set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
@@ -168,9 +152,7 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetFloat(string p, float f) => values[p] = f;
-        public float GetFloat(string p) => values.TryGetValue(p, out var v) && v is float f ? f : 0f;
         public void SetColor(string p, Color c) => values[p] = c;
-        public Color GetColor(string p) => values.TryGetValue(p, out var v) && v is Color c ? c : default;
     }
 
     [Serializable]
@@ -199,7 +181,6 @@ namespace UnityEngine
         public int[] triangles { get => Copy(tri); set => tri = Copy(value); }
         public BoneWeight[] boneWeights { get => Copy(bw); set => bw = Copy(value); }
         public Matrix4x4[] bindposes { get => Copy(bp); set => bp = Copy(value); }
-        public int vertexCount => v.Length;
         public void SetVertices(List<Vector3> l) => v = l.ToArray();
         public void SetNormals(List<Vector3> l) => n = l.ToArray();
         public void SetUVs(int channel, List<Vector2> l) { if (channel == 0) uv0 = l.ToArray(); }
@@ -276,5 +257,5 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum CompareFunction { LessEqual = 4, Always = 8 }
     public enum CullMode { Off = 0 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum IndexFormat { UInt32 = 1 }
 }

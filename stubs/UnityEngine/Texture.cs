@@ -5,12 +5,10 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
     public class Texture : Object
     {
         public TextureWrapMode wrapMode;
-        public FilterMode filterMode = FilterMode.Bilinear;
         public int width { get; internal set; }
         public int height { get; internal set; }
     }
@@ -41,7 +39,6 @@ namespace UnityEngine
         int H(int m) => Math.Max(1, height >> m);
 
         public void SetPixel(int x, int y, Color c) => levels[0][Wrap(y, height) * width + Wrap(x, width)] = c;
-        public Color GetPixel(int x, int y) => levels[0][Wrap(y, height) * width + Wrap(x, width)];
         int Wrap(int i, int n) => wrapMode == TextureWrapMode.Clamp ? Mathf.Clamp(i, 0, n - 1) : ((i % n) + n) % n;
         public void SetPixels(Color[] px) => SetPixels(px, 0);
         public void SetPixels(Color[] px, int miplevel)
@@ -49,7 +46,6 @@ namespace UnityEngine
             if (px.Length != levels[miplevel].Length) throw new ArgumentException("Texture2D.SetPixels: size mismatch");
             px.CopyTo(levels[miplevel], 0);
         }
-        public Color[] GetPixels(int miplevel = 0) => (Color[])levels[miplevel].Clone();
         public void SetPixels32(Color32[] px, int miplevel = 0) => SetPixels(Array.ConvertAll(px, c => (Color)c), miplevel);
         public Color32[] GetPixels32(int miplevel = 0) => Array.ConvertAll(levels[miplevel], c => (Color32)c);
         /// <summary>Regenerates each lower mip level as the 2x2 average of the one above it, when asked to.</summary>
@@ -97,7 +93,6 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 }

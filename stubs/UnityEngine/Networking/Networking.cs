@@ -7,14 +7,8 @@ namespace UnityEngine.Networking
     /// <summary>Every authority check is true: the host owns all its objects.</summary>
     public class NetworkBehaviour : MonoBehaviour
     {
-        public uint syncVarDirtyBits { get; private set; }
-        public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
-        public bool hasAuthority => true;
-        public bool isServer => true;
-        public bool isClient => true;
+        public void SetDirtyBit(uint dirtyBit) { }
         public bool isLocalPlayer => true;
-        public NetworkIdentity networkIdentity => GetComponent<NetworkIdentity>();
-        public uint netId => networkIdentity ? networkIdentity.netId : 0u;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
     }
@@ -22,9 +16,7 @@ namespace UnityEngine.Networking
     public sealed class NetworkIdentity : MonoBehaviour
     {
         uint id;
-        public uint netId => id;
         public bool hasAuthority => true;
-        public bool isServer => true;
         /// <summary>Gives the object its id once; on the host every live networked object counts as spawned.</summary>
         internal uint Spawned()
         {
@@ -62,7 +54,6 @@ namespace UnityEngine.Networking
         public void Write(int value) => w.Write(value);
         public void Write(uint value) => w.Write(value);
         public void Write(float value) => w.Write(value);
-        public void Write(string value) => w.Write(value ?? "");
         public void Write(Vector3 value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); }
         public void Write(Quaternion value) { w.Write(value.x); w.Write(value.y); w.Write(value.z); w.Write(value.w); }
         public void Write(GameObject value)
@@ -83,7 +74,6 @@ namespace UnityEngine.Networking
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
         public float ReadSingle() => r.ReadSingle();
-        public string ReadString() => r.ReadString();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         /// <summary>The object written there, or null when it was none, is unknown or is gone.</summary>

@@ -3,15 +3,14 @@ namespace UnityEngine.UI
 {
     public class Image : MonoBehaviour
     {
-        public enum Type { Simple = 0, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1 }
+        public enum Type { Filled = 3 }
+        public enum FillMethod { Vertical = 1 }
         public Sprite sprite;
         public Color color = Color.white;
         public Type type;
         public FillMethod fillMethod;
         public int fillOrigin;
         public float fillAmount = 1f;
-        public bool preserveAspect, raycastTarget = true;
         public RectTransform rectTransform => transform as RectTransform;
     }
 }
