@@ -74,7 +74,10 @@ public class ElementTests
     {
         Do("run", "spawn A 0 0 8", "spawn B 5 0 8", "spawn C 10 0 8", "spawn D 15 0 8", "spawn E 20 0 8");
         Hold(600f, "A", "B", "C", "D", "E");
-        var log = Do("tap X", "aim 0 1 8", "tap M2", "wait 0.5");
+        var log = Do("tap X", "aim 0 1 8", "tap M2", "wait 0.2");
+        Assert.Equal(4, Scene("HiruzenBolt(Clone)").Count);
+        log.AddRange(Do("wait 0.3"));
+        Assert.Empty(Scene("HiruzenBolt(Clone)"));
         var hits = log.Hits();
         Assert.Equal(("Lightning", "A", 6f, 72f), hits[0]);
         Assert.Equal(3, hits.Count(h => h.source == "LightningChain" && h.coef == 3f));
