@@ -191,6 +191,7 @@ namespace Host
 
         public static void GiveItem(string name, int count)
         {
+            if (!master) throw new InvalidOperationException("start a run first");
             var index = ItemCatalog.FindItemIndex(name);
             if (index == ItemIndex.None) throw new ArgumentException("no item " + name);
             master.inventory.GiveItem(index, count);
