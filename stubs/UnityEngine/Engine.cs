@@ -85,7 +85,6 @@ namespace UnityEngine
 
         /// <summary>Brings every object under go in line with its activeInHierarchy: Awake and OnEnable on the way in,
         /// OnDisable on the way out.</summary>
-        internal static void HierarchyActivityChanged(GameObject go, bool before) => Sync(go);
         internal static void Sync(GameObject go)
         {
             if (go.destroyed) return;

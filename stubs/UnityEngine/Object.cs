@@ -83,9 +83,8 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (m_active == value) return;
-            bool before = activeInHierarchy;
             m_active = value;
-            Engine.HierarchyActivityChanged(this, before);
+            Engine.Sync(this);
         }
         internal void SetActiveQuiet(bool value) { m_active = value; }
 
@@ -193,7 +192,6 @@ namespace UnityEngine
         {
             if (p == this) return;
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
-            bool before = go.activeInHierarchy;
             if (m_Parent != null) m_Parent.children.Remove(this);
             m_Parent = ReferenceEquals(p, null) ? null : p;
             if (m_Parent != null) m_Parent.children.Add(this);
@@ -203,7 +201,7 @@ namespace UnityEngine
                 Vector3 ps = m_Parent != null ? m_Parent.lossyScale : Vector3.one;
                 m_LocalScale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
-            Engine.HierarchyActivityChanged(go, before);
+            Engine.Sync(go);
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-12f ? a : a / b;
 
