@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using HiruzenMod;
 using Host;
 using UnityEngine;
@@ -52,6 +53,17 @@ public class ElementTests
         Assert.True(new Vector2(Body("C").footPosition.x, Body("C").footPosition.z - 10f).magnitude < before - 1f);
         Do("wait 6.5");
         Assert.DoesNotContain("HiruzenSoaked", Line("A"));
+    }
+
+    [Fact]
+    public void Water_aimed_at_a_body_lands_under_it()
+    {
+        Do("run", "spawn T 0 0 8");
+        Hold(600f, "T");
+        var log = Do("aim 0 1 8", "tap M2", "wait 1.5");
+        var at = Regex.Match(log.First(l => l.Contains("VORTEX_SPAWN")), @"at=\(\S+, \S+, (\S+)\)").Groups[1].Value;
+        Assert.InRange(float.Parse(at, System.Globalization.CultureInfo.InvariantCulture), 6f, 10f);
+        Assert.Contains(log.Hits(), h => h.source == "VortexTick" && h.victim == "T");
     }
 
     [Fact]

@@ -107,7 +107,7 @@ namespace RoR2
             var box = New("HurtBox", model.transform, Vector3.up * (height * 0.5f));
             box.layer = LayerIndex.entityPrecise.intVal;
             var c = box.AddComponent<CapsuleCollider>();
-            c.radius = radius; c.height = height; c.isTrigger = true;
+            c.radius = radius; c.height = height;
             var hb = box.AddComponent<HurtBox>();
             hb.healthComponent = hc;
             var group = model.AddComponent<HurtBoxGroup>();
