@@ -53,7 +53,11 @@ public class ModelTests
     {
         try
         {
-            Do("signin skinner 2", "run");
+            Do("signin skinner 2");
+            Assert.Contains("display HiruzenDisplay(Clone) skins=2 skin=1", Do("lobby"));
+            Assert.Contains("display HiruzenDisplay(Clone) skins=2 skin=0", Do("loadout LOADOUT_SKIN 0"));
+            Assert.Contains("display HiruzenDisplay(Clone) skins=2 skin=1", Do("loadout LOADOUT_SKIN 1"));
+            Do("run");
             var rig = CharVisual.Find(Player).Rig;
             Assert.Contains("skin=1", Game.Describe(Player));
             Assert.False(rig.Find("Skin0").gameObject.activeSelf);

@@ -101,12 +101,18 @@ namespace Host
             panel.currentDisplayData = new LoadoutPanelController.DisplayData { bodyIndex = SurvivorBody };
             panel.Rebuild();
             display = UnityEngine.Object.Instantiate(Survivor.displayPrefab, lobby.transform);
-            var skins = display.GetComponentInChildren<ModelSkinController>();
-            if (skins) skins.ApplySkin((int)User.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(SurvivorBody));
             Wait(0.2f);
             var lines = Rows();
-            lines.Add("display " + display.name + " skins=" + (skins ? skins.skins.Length : 0) + " skin=" + (skins ? skins.currentSkinIndex : -1));
+            lines.Add(Display());
             return lines;
+        }
+
+        /// <summary>The display model wears the profile's skin, as character select shows a pick on it.</summary>
+        static string Display()
+        {
+            var skins = display.GetComponentInChildren<ModelSkinController>();
+            if (skins) skins.ApplySkin((int)User.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(SurvivorBody));
+            return "display " + display.name + " skins=" + (skins ? skins.skins.Length : 0) + " skin=" + (skins ? skins.currentSkinIndex : -1);
         }
         static List<string> Rows() => panel.rows.OrderBy(r => r.rowPanelTransform.GetSiblingIndex()).Select(r =>
         {
@@ -123,7 +129,9 @@ namespace Host
             r.Choose(variant);
             panel.Rebuild();
             Wait(0.2f);
-            return Rows();
+            var lines = Rows();
+            lines.Add(Display());
+            return lines;
         }
 
         /// <summary>Rebinds extra skill slot 1 or 2 to a key in the profile, as the settings screen does.</summary>
