@@ -16,7 +16,7 @@ namespace HiruzenMod
     {
         HiruzenRemoteMotion rm;
         CharacterBody body; CharacterMotor motor; InputBankTest input; EntityStateMachine bodyMachine, weaponMachine;
-        Vector3 wallNormal, surfaceUp; float detachUntil, lastContact, decisionAt = -1f; bool waitForRelease, consumeJumpThisFrame;
+        Vector3 wallNormal, surfaceUp; float detachUntil, lastContact, decisionAt = -1f; bool waitForRelease, consumeJumpThisFrame, flipLateral;
         public int Attached;
         // Reconstructed directly from the source-of-truth position history.  Orientation can tell us the
         // player is facing a wall, but this is true only while their body has collided into that wall.
@@ -133,9 +133,10 @@ namespace HiruzenMod
             // A floor or ceiling normal leaves no upward tangent, so travel cannot be set.
             if (forward.sqrMagnitude < 0.1f) return false;
             Vector3 lateral = Vector3.Cross(normal, forward).normalized;
-            // On the first attach, the sideways axis is flipped so pushing right moves toward the
-            // aim's right.
-            if (!Running && Vector3.Dot(lateral, Vector3.Cross(Vector3.up, input.aimDirection)) < 0f) lateral = -lateral;
+            // On attach, the sideways axis is flipped so pushing right moves toward the aim's
+            // right; that choice holds for the rest of the run.
+            if (!Running) flipLateral = Vector3.Dot(lateral, Vector3.Cross(Vector3.up, input.aimDirection)) < 0f;
+            if (flipLateral) lateral = -lateral;
             Vector3 requested = forward * axes.y + lateral * axes.x;
             travelInput = Mathf.Clamp01(requested.magnitude);
             // With no input, a running body keeps its last direction re-projected onto the new

@@ -75,6 +75,9 @@ public class MovementTests
         Assert.InRange(Player.footPosition.z, 1.5f, 2.5f);
         log = Do("release Space", "wait 0.1");
         Assert.Contains(log, l => l.Contains("WALL_DETACH"));
+        // Aim leaning away from a side wall: the run keeps its first direction, toward the aim.
+        Do("run", "wall 2 5 0 1 10 60", "aim -15 1.5 100", "move 1 0", "press Space", "wait 0.1");
+        for (int i = 0; i < 3; i++) { float z = Player.footPosition.z; Do("wait 0.1"); Assert.True(Player.footPosition.z > z + 0.5f); }
     }
 
     [Fact]
