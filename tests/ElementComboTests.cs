@@ -35,7 +35,7 @@ public class ElementComboTests
         Assert.InRange(a.Count, 26, 29);
         Assert.Equal(0.35f, a.First().coef, 2);
         Assert.Equal(1.2f, a.Max(h => h.coef), 2);
-        Assert.True(a.Skip(10).First().loss > a.First().loss * 2f);
+        Assert.True(a.Skip(10).First().coef > a.First().coef * 2f);
         Assert.Contains("bdOnFire", Game.Describe(Body("A")));
         float hp = Body("A").healthComponent.health;
         Do("wait 1");

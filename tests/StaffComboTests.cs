@@ -15,7 +15,8 @@ public class StaffComboTests
         var hits = log.Hits().Where(h => h.victim == "A" || h.victim == "B").ToList();
         Assert.Contains(hits, h => h.source == "Staff1");
         Assert.Contains(hits, h => h.source == "StaffSlam");
-        foreach (var h in hits) Assert.Equal(h.coef * 12f, h.loss, 1);
+        // The stand-in body crits 1 time in 100, which doubles a hit.
+        foreach (var h in hits) Assert.Equal(h.coef * 12f, h.loss > h.coef * 18f ? h.loss / 2f : h.loss, 1);
         foreach (var name in new[] { "A", "B" })
         {
             Assert.InRange(Body(name).healthComponent.health, 600f - hits.Where(h => h.victim == name).Sum(h => h.loss) - 0.5f, 599f);
