@@ -27,7 +27,10 @@ public sealed class BoltFx : FxBase
             float t = .25f + (float)rng.NextDouble() * .5f;
             Vector3 p = Vector3.Lerp(a, b, t);
             Vector3 along = (b - a).normalized;
-            Vector3 off = Quaternion.AngleAxis((float)rng.NextDouble() * 360, along) * Vector3.Cross(along, Vector3.up).normalized;
+            Vector3 across = Vector3.Cross(along, Vector3.up).normalized;
+            // As in Build, a vertical bolt falls back to the x axis.
+            if (across.sqrMagnitude < .1f) across = Vector3.right;
+            Vector3 off = Quaternion.AngleAxis((float)rng.NextDouble() * 360, along) * across;
             // Each fork is 22% as long as the bolt and leans .4 toward the bolt's direction.
             Build(p, p + (along * .4f + off).normalized * (b - a).magnitude * .22f, width * .4f, 6, .3f);
         }

@@ -44,9 +44,9 @@ namespace HiruzenMod
                 fired = true;
                 Vector3 dir = GetAimRay().direction; dir.y = 0;
                 dir = dir.sqrMagnitude > 0.01f ? dir.normalized : characterDirection.forward;
-                // The wall spawns only on the server. The refund happens only where this instance
-                // is both server and authority.
-                if (NetworkServer.active && !EarthWall.TrySpawn(characterBody, dir) && isAuthority)
+                // The wall spawns only on the server. The authority refunds a blocked cast; off the
+                // server it runs the same ground probes without spawning.
+                if ((NetworkServer.active || isAuthority) && !EarthWall.TrySpawn(characterBody, dir, NetworkServer.active) && isAuthority)
                     RefundElement();
             }
             if (isAuthority && fixedAge >= Duration) outer.SetNextStateToMain();

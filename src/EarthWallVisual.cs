@@ -57,10 +57,10 @@ namespace HiruzenMod
             };
         }
 
-        public static bool TrySpawn(CharacterBody owner, Vector3 fwd)
+        public static bool TrySpawn(CharacterBody owner, Vector3 fwd, bool spawn)
         {
             // The preferred distance is tried first, then nearer and farther fallbacks. The first
-            // spot with ground wins.
+            // spot with ground wins; with spawn false, only whether there is one is returned.
             foreach (float dist in new[] { Distance, 6.5f, 10.5f, 4.5f })
             {
                 if (!Combat.TryGround(owner.footPosition + fwd * dist + Vector3.up * 4f, 12f, out var c)) continue;
@@ -71,6 +71,7 @@ namespace HiruzenMod
                 foreach (float s in new[] { -6.24f, 6.24f })
                     if (Combat.TryGround(c + across * s + Vector3.up * 4f, 12f, out var gg)) supported++;
                 if (supported < 1) continue;
+                if (!spawn) return true;
                 GameObject wall = UnityEngine.Object.Instantiate(Prefab, c, Quaternion.LookRotation(fwd));
                 var w = wall.GetComponent<EarthWall>();
                 // These fields are set before NetworkServer.Spawn so the first serialize carries

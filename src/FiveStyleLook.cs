@@ -361,7 +361,7 @@ namespace HiruzenMod
                 float lift0 = wc ? Mathf.Clamp(Vector3.Distance(wc.transform.position, p) / 14f, 0.45f, 1f) : 1f;
                 c.t.localScale = Vector3.one * 8.5f * lift0 * (u > 1f ? 1f + (u - 1f) * 0.8f : Mathf.Lerp(0.55f, 1f, k));
                 c.mat.SetColor("_TintColor", new Color(0.85f, 1f, 0.95f, 0.9f * fade));
-                if (fade <= 0f) { Object.Destroy(c.t.gameObject); crescents.RemoveAt(i); }
+                if (fade <= 0f) { Object.Destroy(c.t.gameObject); Object.Destroy(c.mat); crescents.RemoveAt(i); }
             }
 
             // raiton: build the charging core before the climax
@@ -639,8 +639,9 @@ namespace HiruzenMod
             g.transform.localScale = Vector3.one * radius * 2f;
             g.GetComponent<Renderer>().sharedMaterial.SetColor("_TintColor", c);
             decals.Add(new KeyValuePair<Transform, float>(g.transform, Time.time + life));
-            // Destroyed 0.1 s after its life ends.
+            // Destroyed 0.1 s after its life ends, with its own material.
             Object.Destroy(g, life + 0.1f);
+            Object.Destroy(g.GetComponent<Renderer>().sharedMaterial, life + 0.1f);
         }
 
         // ── raiton ──────────────────────────────────────────────────────────
@@ -732,10 +733,10 @@ namespace HiruzenMod
                 cl.limit = 3f; cl.dampen = 0.25f;
                 var cr = coreBurst.rotationOverLifetime; cr.enabled = true;
                 cr.z = new ParticleSystem.MinMaxCurve(-2f, 2f);
-                var cso = coreBurst.sizeOverLifetime;
+                var cso = coreBurst.sizeOverLifetime; cso.enabled = true;
                 cso.size = new ParticleSystem.MinMaxCurve(1f,
                     AnimationCurve.EaseInOut(0f, 0.5f, 1f, 1.7f));
-                var cco = coreBurst.colorOverLifetime;
+                var cco = coreBurst.colorOverLifetime; cco.enabled = true;
                 Gradient cg = new Gradient();
                 cg.SetKeys(
                     new[] {
@@ -762,7 +763,7 @@ namespace HiruzenMod
             es.shapeType = ParticleSystemShapeType.Hemisphere; es.radius = 4f; es.rotation = new Vector3(-90f, 0f, 0f);
             var en = embers.noise; en.enabled = true; en.strength = 1.6f; en.frequency = 0.5f;
             var el = embers.limitVelocityOverLifetime; el.enabled = true; el.limit = 3f; el.dampen = 0.08f;
-            var eco = embers.colorOverLifetime;
+            var eco = embers.colorOverLifetime; eco.enabled = true;
             Gradient eg = new Gradient();
             eg.SetKeys(
                 new[] { new GradientColorKey(new Color(1f, 0.9f, 0.5f), 0f), new GradientColorKey(new Color(1f, 0.5f, 0.12f), 0.5f), new GradientColorKey(new Color(0.8f, 0.2f, 0.05f), 1f) },
@@ -783,7 +784,7 @@ namespace HiruzenMod
             shmod.shapeType = ParticleSystemShapeType.Circle;
             shmod.radius = 5f; shmod.radiusThickness = 0f; shmod.rotation = new Vector3(-90f, 0f, 0f);
             var dlim = dust.limitVelocityOverLifetime; dlim.enabled = true; dlim.limit = 8f; dlim.dampen = 0.1f;
-            var dso = dust.sizeOverLifetime; dso.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.5f, 1f, 2f));
+            var dso = dust.sizeOverLifetime; dso.enabled = true; dso.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.EaseInOut(0f, 0.5f, 1f, 2f));
             dust.GetComponent<ParticleSystemRenderer>().maxParticleSize = 0.16f;
 
             fireball = Fx.Particles(null, Fx.AlphaTex(Fx.Cloud), Color.white, 9f, 1.5f, 34f, 200);
@@ -1247,7 +1248,7 @@ namespace HiruzenMod
                 if (flash) Object.Destroy(flash);
                 if (flash2) Object.Destroy(flash2);
                 if (inner) Object.Destroy(inner);
-                foreach (Crescent c in crescents) if (c.t) Object.Destroy(c.t.gameObject);
+                foreach (Crescent c in crescents) if (c.t) { Object.Destroy(c.t.gameObject); Object.Destroy(c.mat); }
                 crescents.Clear();
             }
         }

@@ -336,6 +336,10 @@ namespace HiruzenMod
         {
             if (trailT) UnityEngine.Object.Destroy(trailT.gameObject);
             if (caps != null) foreach (var t in caps) if (t) UnityEngine.Object.Destroy(t.gameObject);
+            // The mesh copy and the two materials belong to this staff alone.
+            if (mesh) UnityEngine.Object.Destroy(mesh);
+            if (glowMat) UnityEngine.Object.Destroy(glowMat);
+            if (capMat) UnityEngine.Object.Destroy(capMat);
         }
 
         // Bends the rest mesh along a→b (world points) with a thickness multiplier.
