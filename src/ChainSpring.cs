@@ -116,9 +116,9 @@ namespace HiruzenMod
                 ? (p - lastRoot) / Time.deltaTime : Vector3.zero;
             // Moving more than 2 units in one frame (squared distance above 4) counts as a
             // teleport.
-            bool jump = rootKnown && (p - lastRoot).sqrMagnitude > 4f;
+            bool teleport = rootKnown && (p - lastRoot).sqrMagnitude > 4f;
             lastRoot = p; rootKnown = true;
-            if (jump) primed = false; // teleport: restart the chains at rest
+            if (teleport) primed = false; // teleport: restart the chains at rest
             // Velocity comes from the mirrored motion first. With an owner but no motion it is
             // zero. Otherwise it is the measured velocity, capped at 30.
             v = m ? m.Velocity : owner ? Vector3.zero : Vector3.ClampMagnitude(v, 30f);
@@ -228,7 +228,7 @@ namespace HiruzenMod
                     if (resetRest) pos = root + (pos - l.bone.position);
                     if (hang > 0f || trail > 0f)
                     {
-                        Vector3 r0 = root, dvec = pos - r0; float len = dvec.magnitude;
+                        Vector3 dvec = pos - root; float len = dvec.magnitude;
                         // hangEnd>0: the pull toward gravity ramps from root to tip.
                         float h = hangEnd > 0f ? Mathf.Lerp(hang, hangEnd, along) : hang;
                         if (collide) h *= Mathf.Lerp(0.12f, 1f, still); // blanket clings when still, floats when moving
@@ -241,20 +241,20 @@ namespace HiruzenMod
                             // The first chain fans out to the rig's left and every later chain to
                             // the right.
                             float side = ci == 0 ? -1f : 1f;
-                              float rest = 1f - still;
-                            Vector3 sp = rigRoot.right * side * (Splay + FanMove * rest)
+                              float moving = 1f - still;
+                            Vector3 sp = rigRoot.right * side * (Splay + FanMove * moving)
                                 * (0.4f + 0.6f * along)
-                                + Vector3.up * Lift * rest
+                                + Vector3.up * Lift * moving
                                 // Puff-back when still: front-stacking robe layers
                                 // get pushed back toward the body's silhouette.
                                 - rigRoot.forward * Clear * still * (1f - along * 0.5f);
                             want += sp;
                             want += (rigRoot.right * Mathf.Sin(now * 11f + ci * 1.7f - i * 0.9f) * Flutter
                                      + Vector3.up * Mathf.Sin(now * 8f + ci * 2.3f - i * .7f) * Flutter * .6f)
-                                * rest * along;
+                                * moving * along;
                         }
                         // Only the direction changes; the length from the root is kept.
-                        pos = r0 + want.normalized * len;
+                        pos = root + want.normalized * len;
                     }
                     {
                         // Stiffer while moving, softer when still; stiffScale scales both.

@@ -4,7 +4,6 @@ using System.Reflection;
 using R2API;
 using RoR2;
 using UnityEngine;
-using MEnum = UnityEngine.Rendering.ShadowCastingMode;
 
 namespace HiruzenMod
 {
@@ -15,7 +14,7 @@ namespace HiruzenMod
     [DefaultExecutionOrder(1000)]
     public sealed class CharVisual : MonoBehaviour
     {
-        /// True for the Enma form tree, false for Battle4.
+        /// True for the Enma form tree, false for Battle.
         public bool isEnma;
         public bool isDisplay;
         public CharacterBody body;
@@ -45,7 +44,7 @@ namespace HiruzenMod
         private Transform[] bones;
         private bool[] upper;
 
-        /// Bone-name prefix of this visual's rig ("1hkg00t0 " = Battle4, "1enm00t0 " = Enma).
+        /// Bone-name prefix of this visual's rig ("1hkg00t0 " = Battle, "1enm00t0 " = Enma).
         public string Prefix => isEnma ? "1enm00t0 " : "1hkg00t0 ";
         /// Index of the active skin child, or 0.
         public int SkinIndex
@@ -120,7 +119,7 @@ namespace HiruzenMod
             if (!enma)
                 rig.AddComponent<ChainSpring>().Init(v, new[] { new[] { "tail01", "tail02", "tail03", "tail04" } });
 
-            // Only the Battle4 form gets a staff, on the display model too.
+            // Only the Battle form gets a staff, on the display model too.
             if (!enma)
             {
                 GameObject sp = new GameObject("Adamantine Staff");
@@ -140,7 +139,7 @@ namespace HiruzenMod
                 {
                     renderer = r,
                     defaultMaterial = r.sharedMaterial,
-                    defaultShadowCastingMode = MEnum.On,
+                    defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On,
                     ignoreOverlays = r.GetComponent<StaffProp>() != null,
                 }).ToArray();
 
@@ -162,11 +161,11 @@ namespace HiruzenMod
                         var ri = skins[si].GetComponentsInChildren<Renderer>(true).Select(r => new CharacterModel.RendererInfo
                         {
                             renderer = r, defaultMaterial = r.sharedMaterial,
-                            defaultShadowCastingMode = MEnum.On, ignoreOverlays = false
+                            defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On, ignoreOverlays = false
                         }).ToList();
                         if (staffR)   // the prop is ours, not any Skin's to toggle — RoR2 builds the set once and never added it
                             ri.Add(new CharacterModel.RendererInfo { renderer = staffR, defaultMaterial = staffR.sharedMaterial,
-                                defaultShadowCastingMode = MEnum.On, ignoreOverlays = true });
+                                defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On, ignoreOverlays = true });
                         sk.baseSkins = new SkinDef[0];
                         sk.rendererInfos = ri.ToArray();
                         int self = si;
@@ -656,8 +655,8 @@ namespace HiruzenMod
             s.speed = (a.endF - a.startF) / 30f / Mathf.Max(0.01f, a.duration);
             // From a locomotion clip, or from nothing, the fade is 0.08 s. From another action it
             // is 0.05 s.
-            bool fromML = current == null || current == Loco("Idle") || current == Loco("Run") || current == Loco("Jump") || current == Loco("Fall") || current == HoldClip || current == LandClip;
-            Anim.CrossFade(a.clip, fromML ? 0.08f : 0.05f);
+            bool fromLoco = current == null || current == Loco("Idle") || current == Loco("Run") || current == Loco("Jump") || current == Loco("Fall") || current == HoldClip || current == LandClip;
+            Anim.CrossFade(a.clip, fromLoco ? 0.08f : 0.05f);
             current = a.clip;
             Anim[a.clip].time = a.startF / 30f;     // crossfade otherwise blends from the previous clip's current time
         }
@@ -723,17 +722,17 @@ namespace HiruzenMod
                     if (WallSmooth)
                     {
                         // Retarget every frame against the smoothed state, so a rebase never snaps.
-                        Vector3 body_ = body.corePosition;
+                        Vector3 core = body.corePosition;
                         // Signed distance of the body's core from the contact point, measured
                         // along the wall normal.
-                        float dist = Vector3.Dot(body_ - wall.ViewContact, nrm);   // off-wall distance, up the normal
+                        float dist = Vector3.Dot(core - wall.ViewContact, nrm);   // off-wall distance, up the normal
                         // Smoothed at rate 20 per second: at 60 fps about 28% of the gap closes
                         // each frame. The first frame of a wall run takes the raw distance.
-                        wallDist = wallDistKnown ? Mathf.Lerp(wallDist, dist, 1f - Mathf.Exp(-Time.deltaTime * HoldF)) : dist;
+                        wallDist = wallDistKnown ? Mathf.Lerp(wallDist, dist, 1f - Mathf.Exp(-Time.deltaTime * 20f)) : dist;
                         wallDistKnown = true;
                         // Projects the body onto the wall at the smoothed distance, then lifts it
                         // 0.06 off along the normal.
-                        wallPos = body_ - nrm * wallDist + nrm * 0.06f;
+                        wallPos = core - nrm * wallDist + nrm * 0.06f;
                     }
                     else wallPos = wall.ViewContact + nrm * 0.06f;
                 }
@@ -785,8 +784,8 @@ namespace HiruzenMod
             // pose.
             if (PitchDegrees != 0f && Action != null)   // look-left tilt
             {
-                Transform sp0 = Bone("spine");
-                if (sp0) sp0.rotation = Quaternion.AngleAxis(PitchDegrees, Presentation.right) * sp0.rotation;
+                Transform spine = Bone("spine");
+                if (spine) spine.rotation = Quaternion.AngleAxis(PitchDegrees, Presentation.right) * spine.rotation;
             }
             // The mouth goes last so the jaw and head turn on top of the animated, gestured and
             // pitched pose.
@@ -902,13 +901,13 @@ namespace HiruzenMod
             }
             if (Plant != null && Time.time < Plant.until)
             {
-                Transform rh0 = Bone("r hand"), lh0 = Bone("l hand");
+                Transform rh = Bone("r hand"), lh = Bone("l hand");
                 // Falls back to the right hand alone, then to 1.2 above the pivot, when hand bones
                 // are missing.
-                Vector3 hand = rh0 ? (lh0 ? (rh0.position + lh0.position) * 0.5f : rh0.position) : Presentation.position + Vector3.up * 1.2f;
-                Vector3 dir0 = (hand - Plant.ground).normalized;
+                Vector3 hand = rh ? (lh ? (rh.position + lh.position) * 0.5f : rh.position) : Presentation.position + Vector3.up * 1.2f;
+                Vector3 dir = (hand - Plant.ground).normalized;
                 // The staff runs from the ground point through the hands and 0.55 past them.
-                DrawStaff(Plant.ground, hand + dir0 * 0.55f, 1.1f, Controller && Controller.Empowered, true);
+                DrawStaff(Plant.ground, hand + dir * 0.55f, 1.1f, Controller && Controller.Empowered, true);
                 return;
             }
             ActionPlay a = Action;
@@ -946,10 +945,9 @@ namespace HiruzenMod
             Vector3 right = Vector3.Cross(up, fwd);
             Vector3 dirNow = (up * 0.94f + right * 0.34f).normalized;
             // Carried at the neck line like a sling: tuck SlingDepth behind the chest plane, offset SlingRaise along the body's up.
-            float depth = SlingDepth;
-            Vector3 center = pivot + up * SlingRaise - fwd * depth;
+            Vector3 center = pivot + up * SlingRaise - fwd * SlingDepth;
             DrawStaff(center - dirNow * SlingHalf, center + dirNow * SlingHalf, 0.9f, Controller && Controller.Empowered, false);
-            if (!ribSpring && Rig) ribSpring = Rig.GetComponents<ChainSpring>().FirstOrDefault(cs2 => cs2.collide);
+            if (!ribSpring && Rig) ribSpring = Rig.GetComponents<ChainSpring>().FirstOrDefault(cs => cs.collide);
             // The ends are refreshed every frame for 0.1 s, so the spring stops reacting soon
             // after the sling stops being drawn.
             if (ribSpring) { ribSpring.staffA = Staff.A; ribSpring.staffB = Staff.B; ribSpring.staffUntil = Time.time + 0.1f; }

@@ -24,7 +24,7 @@ public static class HiruzenPack
             if (version != 1) throw new InvalidDataException("HiruzenModels.bin: version " + version);
 
             ReadHeads(r, out var poolLen, out var poolStride);        // float pool heads
-            ReadHeads(r, out var itakeLen, out var itakeStride);      // int pool heads
+            ReadHeads(r, out var intPoolLen, out var intPoolStride);      // int pool heads
             // Both plane blocks come after both head tables, in that order.
             uint[] floatPlanes = ReadPlanes(r), intPlanes = ReadPlanes(r);
 
@@ -43,15 +43,15 @@ public static class HiruzenPack
                 floats[i] = pool;
                 at += poolLen[i];
             }
-            var ints = new int[itakeLen.Length][];
+            var ints = new int[intPoolLen.Length][];
             at = 0;
-            for (int i = 0; i < itakeLen.Length; i++)
+            for (int i = 0; i < intPoolLen.Length; i++)
             {
-                Undelta(intPlanes, at, itakeLen[i], itakeStride[i]);
-                var take = new int[itakeLen[i]];
-                Buffer.BlockCopy(intPlanes, at * 4, take, 0, itakeLen[i] * 4);
-                ints[i] = take;
-                at += itakeLen[i];
+                Undelta(intPlanes, at, intPoolLen[i], intPoolStride[i]);
+                var pool = new int[intPoolLen[i]];
+                Buffer.BlockCopy(intPlanes, at * 4, pool, 0, intPoolLen[i] * 4);
+                ints[i] = pool;
+                at += intPoolLen[i];
             }
 
             var models = new Dictionary<string, ModelData>();
@@ -75,12 +75,12 @@ public static class HiruzenPack
                     if (r.ReadByte() != 0) md.texture = r.ReadString();     // absent = color wash
                     md.color = Floats(r, r.ReadInt32());
                     // A negative pool index gives a null array.
-                    md.v = CopyF(floats, r.ReadInt32());
-                    md.n = CopyF(floats, r.ReadInt32());
-                    md.uv = CopyF(floats, r.ReadInt32());
-                    md.bw = CopyF(floats, r.ReadInt32());
-                    md.bi = CopyI(ints, r.ReadInt32());
-                    md.tri = CopyI(ints, r.ReadInt32());
+                    md.v = PoolF(floats, r.ReadInt32());
+                    md.n = PoolF(floats, r.ReadInt32());
+                    md.uv = PoolF(floats, r.ReadInt32());
+                    md.bw = PoolF(floats, r.ReadInt32());
+                    md.bi = PoolI(ints, r.ReadInt32());
+                    md.tri = PoolI(ints, r.ReadInt32());
                     model.meshes[i] = md;
                 }
                 model.clips = new ClipData[r.ReadInt32()];
@@ -165,6 +165,6 @@ public static class HiruzenPack
     /// <summary>
     /// Returns the pool array itself, so meshes that name the same index share one array.
     /// </summary>
-    private static float[] CopyF(float[][] pool, int index) => index < 0 ? null : pool[index];
-    private static int[] CopyI(int[][] pool, int index) => index < 0 ? null : pool[index];
+    private static float[] PoolF(float[][] pool, int index) => index < 0 ? null : pool[index];
+    private static int[] PoolI(int[][] pool, int index) => index < 0 ? null : pool[index];
 }

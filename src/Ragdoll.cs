@@ -49,8 +49,8 @@ namespace HiruzenMod
                     staffCM.baseRendererInfos = staffCM.baseRendererInfos.Where(ri => ri.renderer != sr).ToArray();
             }
 
-            var rigidBy = new Dictionary<string, Rigidbody>();
-            // Parents come before children in `parts`, so rigidBy holds the parent when its joint
+            var rigidbodies = new Dictionary<string, Rigidbody>();
+            // Parents come before children in `parts`, so rigidbodies holds the parent when its joint
             // is made.
             foreach (var p in parts)
             {
@@ -78,11 +78,11 @@ namespace HiruzenMod
                 cap.direction = Mathf.Abs(dir.x) > Mathf.Abs(dir.y) ? (Mathf.Abs(dir.x) > Mathf.Abs(dir.z) ? 0 : 2)
                                 : (Mathf.Abs(dir.y) > Mathf.Abs(dir.z) ? 1 : 2);
                 cap.center = dir * boneLength * 0.5f;
-                rigidBy[p[0]] = rb;
+                rigidbodies[p[0]] = rb;
                 if (p[1] != "")
                 {
                     CharacterJoint j = t.gameObject.AddComponent<CharacterJoint>();
-                    j.connectedBody = rigidBy[p[1]];
+                    j.connectedBody = rigidbodies[p[1]];
                     j.enableProjection = true;
                     // Twist is held to ±30° and swing to 45°.
                     SoftJointLimit lim = j.lowTwistLimit; lim.limit = -30f; j.lowTwistLimit = lim;

@@ -26,7 +26,7 @@ namespace HiruzenMod
         public static float RibbonWidth = 0.05f;
         /// Ribbon strip thickness vs width (1 = cylinder).
         public static float RibbonFlat = 0.6f;
-        public static readonly Vector2 IrisCentre = new Vector2(498f / 1e3f, 502f / 1e3f);
+        public static readonly Vector2 IrisCentre = new Vector2(0.498f, 0.502f);
 
         /// Headband ribbons: two cloth strips hung from the headband's tail01
         /// bone in place of the tail band, driven by a ChainSpring.
@@ -142,7 +142,7 @@ namespace HiruzenMod
 
             foreach (var part in skinParts)
             {
-                // Pass04Mesh records the cord UV when it cuts out the tail band
+                // EditBattleMesh records the cord UV when it cuts out the tail band
                 cordUV = null; cordTex = null;
                 foreach (var m in part.Value)
                 {
@@ -170,7 +170,7 @@ namespace HiruzenMod
                         };
                     }
                     var tris = m.tri;
-                    if (role == "Battle") Pass04Mesh(m.name, data, bones, verts, uvs, weights, ref tris, m.texture);
+                    if (role == "Battle") EditBattleMesh(m.name, data, bones, verts, uvs, weights, ref tris, m.texture);
                     mesh.vertices = verts;
                     mesh.normals = norms;
                     mesh.uv = uvs;
@@ -273,7 +273,7 @@ namespace HiruzenMod
         /// the _kami_1 headband tail verts are stretched along the tail chain
         /// and reweighted, then either cut out for the ribbons or flattened
         /// into a ribbon.
-        private static void Pass04Mesh(string name, ModelData data, Transform[] bones,
+        private static void EditBattleMesh(string name, ModelData data, Transform[] bones,
             Vector3[] v, Vector2[] uv, BoneWeight[] w, ref int[] tri, string texture)
         {
             if (name.Contains("eye_l_") || name.Contains("eye_r_"))
@@ -286,15 +286,15 @@ namespace HiruzenMod
 
             // This returns the first bone whose name ends with the suffix. The leading space is
             // part of the match.
-            int Band(string suffix)
+            int BoneIndex(string suffix)
             {
                 for (int i = 0; i < data.bones.Length; i++)
                     if (data.bones[i].name.EndsWith(suffix)) return i;
                 return -1;
             }
-            int e = Band(" tail01");
+            int e = BoneIndex(" tail01");
             if (e < 0) return;
-            var chain = new[] { e, Band(" tail02"), Band(" tail03"), Band(" tail04"), Band(" tail05") };
+            var chain = new[] { e, BoneIndex(" tail02"), BoneIndex(" tail03"), BoneIndex(" tail04"), BoneIndex(" tail05") };
             // All five tail bones are required; otherwise the headband mesh is left untouched.
             if (chain.Any(c => c < 0)) return;
             Vector3[] P = chain.Select(c => bones[c].position).ToArray();
@@ -363,7 +363,7 @@ namespace HiruzenMod
                 float Side(int i, out int label)
                 {
                     Vector3 q = v[i] - P[0];
-                    float a = Vector3.Dot(q, side), dp = Vector3.Dot(q, depth);
+                    float a = Vector3.Dot(q, side);
                     // The label combines the 0.05 m rung along the axis with the side of the axis.
                     // For example, Along = 0.12 on the positive side gives 2 × 2 + 1 = 5.
                     label = Mathf.FloorToInt(Along(i) / 0.05f) * 2 + (a >= 0 ? 1 : 0);
@@ -387,7 +387,7 @@ namespace HiruzenMod
                 foreach (int i in keep)
                 {
                     int L;
-                    float sd = Side(i, out L), dp = Vector3.Dot(v[i] - P[0], depth);
+                    float sd = Side(i, out L);
                     Vector3 c = centroid[L] / count[L];
                     rel.Add(Mathf.Abs(sd - c.x));
                 }

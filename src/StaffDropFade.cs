@@ -1,15 +1,5 @@
-using EntityStates;
-using KinematicCharacterController;
-using On.EntityStates;
-using R2API;
 using RoR2;
-using RoR2.Projectile;
-using RoR2.UI;
 using UnityEngine;
-using RoR2.Skills;
-using ExtraSkillSlots;
-using AK;
-using RoR2.CharacterAI;
 
 namespace HiruzenMod
 {
@@ -23,11 +13,11 @@ namespace HiruzenMod
         private void Update()
         {
             float t = Time.time - born;
-            float inside = 4f; // resting time before shrinking
-            if (t < inside) return;
+            float rest = 4f; // resting time before shrinking
+            if (t < rest) return;
             if (!puffed) { puffed = true; EffectManager.SpawnEffect(Fx.Smoke, new EffectData { origin = transform.position, scale = 0.8f, start = transform.position }, false); }
             // The staff shrinks linearly over 0.35 s. For example, t = 4.175 gives half size.
-            float k = Mathf.Clamp01(1f - (t - inside) / 0.35f);
+            float k = Mathf.Clamp01(1f - (t - rest) / 0.35f);
             transform.localScale = Vector3.one * k;
             if (k <= 0f)
             {

@@ -98,7 +98,7 @@ def kami(world, idx):
     to_rig = lambda q, o: tuple(o[k] + q[0] * (k == 0) + q[1] * d[k] + q[2] * up[k] for k in range(3))
     local = strip["v"]
     strip["v"], strip["n"] = [to_rig(q, p0) for q in local], [to_rig(q, (0, 0, 0)) for q in strip["n"]]
-    # dominant bone tail01 (weight .7); the far end is past the 6 cm cloth origin, so Rigs.Pass04Mesh edits it
+    # dominant bone tail01 (weight .7); the far end is past the 6 cm cloth origin, so Rigs.EditBattleMesh edits it
     strip["bi"] = [(idx["tail01"], idx["tail02"] if y > .1 else idx["head"], 0, 0) for _, y, _ in local]
     strip["bw"] = [(.7, .3, 0, 0)] * 8
     return merge([ring, strip])
