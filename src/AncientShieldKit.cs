@@ -622,7 +622,7 @@ namespace HiruzenMod
                 // split lands exactly there even if a frame overshoots.
                 var to = origin + dir * Speed * Mathf.Min(t, SplitAt);
                 var stop = false;
-                var play = false;
+                var hitEnemy = false;
                 var normal = Vector3.up;
                 RaycastHit sw;
                 // This is a swept linecast from the last position, so the fast disc cannot skip
@@ -647,9 +647,9 @@ namespace HiruzenMod
 
                         Combat.Source = "ShurikenLead";
                         var p = Combat.Point(x, prev);
-                        Combat.Deal(owner, x, p, Coefficient, LeadScale, crit, dir * 300f);
+                        Combat.Deal(owner, x, p, Coefficient, 1f, crit, dir * 300f);
                         Fx.Emit(Fx.StaffHit, p, .9f, prev);
-                        play = true;
+                        hitEnemy = true;
                     }
                 }
                 else if (!server)
@@ -663,7 +663,7 @@ namespace HiruzenMod
                         var x = clientBuf[i].GetComponent<HurtBox>();
                         if (owner && Combat.Target(x, owner))
                         {
-                            play = true;
+                            hitEnemy = true;
                             break;
                         }
                     }
@@ -676,7 +676,7 @@ namespace HiruzenMod
                 // A lead that hits an enemy or a wall ends the whole volley. Every lane is marked
                 // done and never shown, so the fan only appears if the lead flies the full split
                 // distance.
-                if (play || stop)
+                if (hitEnemy || stop)
                 {
                     split = true;
                     leadSpent = true;
@@ -685,7 +685,7 @@ namespace HiruzenMod
                         done[i] = true;
                     }
 
-                    if (play)
+                    if (hitEnemy)
                     {
                         big.gameObject.SetActive(false);
                     }
@@ -694,7 +694,7 @@ namespace HiruzenMod
                         StuckStar.Stick(big, to, dir, normal);
                     }
 
-                    Combat.Trace?.Invoke("SHURIKEN_LEAD_" + (play ? "HIT" : "STUCK") + " age=" + t.ToString("0.000") + " dist=" + Vector3.Distance(origin, to).ToString("0.0") + " server=" + server);
+                    Combat.Trace?.Invoke("SHURIKEN_LEAD_" + (hitEnemy ? "HIT" : "STUCK") + " age=" + t.ToString("0.000") + " dist=" + Vector3.Distance(origin, to).ToString("0.0") + " server=" + server);
                     return;
                 }
 

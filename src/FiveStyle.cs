@@ -185,9 +185,9 @@ namespace HiruzenMod
             {
                 var body = owner ? owner.GetComponent<CharacterBody>() : null;
                 var vis = body ? CharVisual.Find(body) : null;
-                var grip = vis ? vis.Bone("head") : null;
-                if (grip && body.characterDirection)
-                    return grip.position + body.characterDirection.forward * 0.22f
+                var head = vis ? vis.Bone("head") : null;
+                if (head && body.characterDirection)
+                    return head.position + body.characterDirection.forward * 0.22f
                         + Vector3.up * -0.05f;
                 return body ? body.corePosition + Vector3.up * 0.45f + body.characterDirection.forward * 0.3f
                             : origin + Vector3.up * 1.4f;
@@ -248,7 +248,7 @@ namespace HiruzenMod
                 var imp = Combat.Point(v, target);
                 // Strike 0 ignites, strike 4 applies the Merc expose, and the rest deal generic
                 // damage. Knockback points from the cast point to the impact.
-                Combat.Deal(ownerBody, v, imp, Radius, 0.7f, crit, (imp - from).normalized * 600f,
+                Combat.Deal(ownerBody, v, imp, StrikeCoef, 0.7f, crit, (imp - from).normalized * 600f,
                     e == 4 ? DamageType.ApplyMercExpose : e == 0 ? DamageType.IgniteOnHit : DamageType.Generic,
                     gameObject, DamageColorIndex.Default, DamageSource.Special);
                 dealt++;

@@ -22,7 +22,7 @@ namespace HiruzenMod
         /// </summary>
         private bool[] cast = new bool[5];
         private int spawned;
-        private bool out_;
+        private bool clonesOut;
         private bool boom;
 
         // agni
@@ -240,7 +240,7 @@ namespace HiruzenMod
             float t = actor.Age;
 
             // spawn one clone per frame
-            if (spawned < 4 && !out_)
+            if (spawned < 4 && !clonesOut)
             {
                 SpawnClone(spawned);
                 spawned++;
@@ -282,7 +282,7 @@ namespace HiruzenMod
             // agni stream follows the launch point and target until visuals close
             if (fire)
             {
-                if (Time.time < fireUntil && t < 1.75f)
+                if (Time.time < fireUntil && t < FiveStyleActor.DetonateAt)
                 {
                     Vector3 o = actor.CastPoint(0);
                     Vector3 tg = actor.target + Vector3.up * 0.35f;
@@ -330,7 +330,7 @@ namespace HiruzenMod
                 {
                     // Spike i starts 0.03·i s late and takes 0.12 s to rise, so the ninth is up
                     // 0.36 s after the cast; all sink from age 1.75 to 1.87.
-                    float k = Mathf.Clamp01((u - i * 0.03f) / 0.12f) * (1f - Mathf.Clamp01((t - 1.75f) / 0.12f));
+                    float k = Mathf.Clamp01((u - i * 0.03f) / 0.12f) * (1f - Mathf.Clamp01((t - FiveStyleActor.DetonateAt) / 0.12f));
                     // The 0.01 floor keeps the scale off zero; every third spike, starting with
                     // the second, is 20% larger.
                     spikes[i].localScale = new Vector3(0.62f, 2f * k + 0.01f, 0.8f) * (i % 3 == 1 ? 1.2f : 1f);
@@ -358,15 +358,15 @@ namespace HiruzenMod
                 // fade out and widen past arrival
                 float fade = u > 1f ? Mathf.Clamp01(1f - (u - 1f) / 0.4f) : 1f;
                 Camera wc = Fx.Cam();
-                float lift0 = wc ? Mathf.Clamp(Vector3.Distance(wc.transform.position, p) / 14f, 0.45f, 1f) : 1f;
-                c.t.localScale = Vector3.one * 8.5f * lift0 * (u > 1f ? 1f + (u - 1f) * 0.8f : Mathf.Lerp(0.55f, 1f, k));
+                float lift = wc ? Mathf.Clamp(Vector3.Distance(wc.transform.position, p) / 14f, 0.45f, 1f) : 1f;
+                c.t.localScale = Vector3.one * 8.5f * lift * (u > 1f ? 1f + (u - 1f) * 0.8f : Mathf.Lerp(0.55f, 1f, k));
                 c.mat.SetColor("_TintColor", new Color(0.85f, 1f, 0.95f, 0.9f * fade));
                 if (fade <= 0f) { Object.Destroy(c.t.gameObject); Object.Destroy(c.mat); crescents.RemoveAt(i); }
             }
 
             // raiton: build the charging core before the climax
             if (!boom && t >= FiveStyleActor.HitAt[0] - 0.05f) UpdateCore(t);
-            if (!boom && t >= 1.75f)
+            if (!boom && t >= FiveStyleActor.DetonateAt)
             {
                 boom = true;
                 // The core is removed before Boom builds the blast in its place.
@@ -374,14 +374,14 @@ namespace HiruzenMod
                 Boom();
             }
             // UpdateBoom receives seconds since the climax; it also ran once with 0 inside Boom.
-            if (boom) UpdateBoom(t - 1.75f);
+            if (boom) UpdateBoom(t - FiveStyleActor.DetonateAt);
 
             UpdatePulses();
             // At age 3.2 only clones and spikes go; blast effects keep running and release
-            // themselves in UpdateBoom. out_ also stops clone spawning.
-            if (!out_ && t >= 3.2f)
+            // themselves in UpdateBoom. clonesOut also stops clone spawning.
+            if (!clonesOut && t >= FiveStyleActor.CloneOut)
             {
-                out_ = true;
+                clonesOut = true;
                 Cleanup(false);
             }
         }
@@ -399,7 +399,7 @@ namespace HiruzenMod
                     fire = FlameStream.Create();
                     // Lasts until about age 1.75, the climax, counted from the moment this cast
                     // fired.
-                    fireUntil = Time.time + (1.75f - FiveStyleActor.CastAt[0]);
+                    fireUntil = Time.time + (FiveStyleActor.DetonateAt - FiveStyleActor.CastAt[0]);
                     CharVisual owner = actor.owner ? CharVisual.Find(actor.owner.GetComponent<CharacterBody>()) : null;
                     if (owner)
                     {
@@ -560,7 +560,7 @@ namespace HiruzenMod
             }
 
             // charge progress from the first hit to the climax
-            float phase = Mathf.Clamp01(Mathf.InverseLerp(FiveStyleActor.HitAt[0] - 0.05f, 1.75f, a));
+            float phase = Mathf.Clamp01(Mathf.InverseLerp(FiveStyleActor.HitAt[0] - 0.05f, FiveStyleActor.DetonateAt, a));
             float cm = phase * phase * (3f - 2f * phase);
             Color blend = Color.black;
             // Averages the colours of the elements cast so far; Max(1, …) uses element 0 before
@@ -903,8 +903,8 @@ namespace HiruzenMod
             // finale reads as churning shock, not a bare ripple
             swirl = Fx.Particles(null, Fx.SmokeMat, new Color(0.78f, 0.72f, 0.62f, 0.34f), 2.4f, 2.6f, 2f, 90);
             swirl.transform.position = boomAt + Vector3.up * 0.6f;
-            var sw2 = swirl.main;
-            sw2.startLifetime = new ParticleSystem.MinMaxCurve(2f, 2.8f);
+            var swm = swirl.main;
+            swm.startLifetime = new ParticleSystem.MinMaxCurve(2f, 2.8f);
             var swsh = swirl.shape;
             swsh.shapeType = ParticleSystemShapeType.Circle;
             swsh.radius = 6f;

@@ -39,12 +39,11 @@ namespace HiruzenMod {
             bool crit = p.owner.RollCrit(); // one roll per blade, not per target it clips
             foreach (var hb in found) {
                 if (!hb || !hb.healthComponent || !p.set.Add(hb.healthComponent)) continue;
-                var hc = hb;
                 var d = p.dir;
                 // Give blades aimed near level a small lift so they pick targets up;
                 // steeply upward blades are untouched.
                 if (d.y < 0.3f) d.y = Mathf.Max(d.y, 0f) + 0.35f;
-                Combat.Deal(p.owner, hc, Combat.Point(hc, from), 3.5f, 0.8f, crit,
+                Combat.Deal(p.owner, hb, Combat.Point(hb, from), WindCast.Coef, 0.8f, crit,
                     d.normalized * 1500f * p.push, DamageType.Freeze2s, null, DamageColorIndex.Default, DamageSource.Secondary);
             }
         }
