@@ -35,8 +35,8 @@ public sealed class BoltFx : FxBase
             Build(p, p + (along * .4f + off).normalized * (b - a).magnitude * .22f, width * .4f, 6, .3f);
         }
         // Spark burst at the struck point.
-        var glow = Fx.Particles(transform, Fx.Glow, new Color(.7f, .85f, 1f), .5f + width, .18f, 8, 20);
-        glow.transform.position = b; glow.Emit(10);
+        var sparks = Fx.Particles(transform, Fx.Glow, new Color(.7f, .85f, 1f), .5f + width, .18f, 8, 20);
+        sparks.transform.position = b; sparks.Emit(10);
     }
 
     private void Build(Vector3 from, Vector3 to, float w, int n, float jag)

@@ -10,7 +10,7 @@ public sealed class ElectricBurstFx : FxBase
 {
     private struct BoltLine { public LineRenderer l; }
     private readonly List<BoltLine> bolts = new();
-    private GameObject sphere;
+    private GameObject flash;
     private Material m;
 
     protected override void Begin()
@@ -18,9 +18,9 @@ public sealed class ElectricBurstFx : FxBase
         life = .9f;
         float r = data.scale;
         // This quad is turned toward the camera every frame in LateUpdate.
-        sphere = Fx.Quad(transform, null, "Flash");
+        flash = Fx.Quad(transform, null, "Flash");
         m = Fx.Additive(Fx.Soft);
-        sphere.GetComponent<Renderer>().sharedMaterial = m;
+        flash.GetComponent<Renderer>().sharedMaterial = m;
         var l = Fx.Particles(transform, Fx.Glow, new Color(.6f, .85f, 1f), .7f, .5f, r * 2.4f, 80);
         l.Emit(60);
 
@@ -52,13 +52,13 @@ public sealed class ElectricBurstFx : FxBase
         // life.
         float t = Mathf.Clamp01(Age / .7f);
         var cam = Fx.Cam();
-        if (cam && sphere) sphere.transform.rotation = cam.transform.rotation;
-        if (sphere)
+        if (cam && flash) flash.transform.rotation = cam.transform.rotation;
+        if (flash)
         {
             // The flash expands fast and fades early; the arcs outlive it and flicker out.
             float fade = Mathf.Clamp01(1 - Age / .32f);
             // Grows from .625 r to 1.375 r over .32 s; the square root front-loads the growth.
-            sphere.transform.localScale = Vector3.one * data.scale * 1.25f * Mathf.Lerp(.5f, 1.1f, Mathf.Sqrt(Mathf.Clamp01(Age / .32f)));
+            flash.transform.localScale = Vector3.one * data.scale * 1.25f * Mathf.Lerp(.5f, 1.1f, Mathf.Sqrt(Mathf.Clamp01(Age / .32f)));
             m.SetColor("_TintColor", new Color(.6f, .82f, 1, fade * fade * .55f));
         }
         foreach (var b in bolts)

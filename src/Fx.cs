@@ -12,7 +12,7 @@ using ExtraSkillSlots;
 
 namespace HiruzenMod
 {
-    // Fades the rig when it is close to the camera or stands between the camera and its target. Runs late, after the Animator has posed the rig. Last = this frame's value.
+    // Fades the rig when it is close to the camera or stands between the camera and its target. Runs late, after CharVisual has posed the rig. Last = this frame's value.
     [DefaultExecutionOrder(32000)]
     public sealed class EnmaFade : MonoBehaviour
     {

@@ -164,8 +164,8 @@ public sealed class PoofFx : FxBase
         // The sound plays unless the spawner asked for a silent puff.
         if (data.genericFloat < .5f)
         {
-            uint smoke = Snd.Sfx("S_Poof", gameObject);
-            Combat.Trace?.Invoke("POOF_SOUND id=" + smoke + " at=" + data.origin.ToString("F1"));
+            uint sound = Snd.Sfx("S_Poof", gameObject);
+            Combat.Trace?.Invoke("POOF_SOUND id=" + sound + " at=" + data.origin.ToString("F1"));
         }
     }
 }

@@ -68,8 +68,8 @@ namespace HiruzenMod
             bool contact = false; RaycastHit hit = default; bool falling = vel.y < -3f || (ay < -20f && vel.y < -0.5f);
             // Airborne with near-flat vertical acceleration and more than 0.3 s after the last
             // jump: the body is not in a plain ballistic arc, so a wall may be holding it.
-            bool inJumpArc = ay > -12f && ay < 12f && Time.time - rm.LastJumpAt > 0.3f;
-            if (!rm.Grounded && (!falling && (vRun || inJumpArc))) {
+            bool offArc = ay > -12f && ay < 12f && Time.time - rm.LastJumpAt > 0.3f;
+            if (!rm.Grounded && (!falling && (vRun || offArc))) {
                 var horiz = Vector3.ProjectOnPlane(vel, Vector3.up);
                 Vector3 aim = body.characterDirection ? body.characterDirection.forward : transform.forward;
                 // Probes run along horizontal velocity (if faster than 0.2, else aim), then along
@@ -163,7 +163,7 @@ namespace HiruzenMod
         public static void Install() {
             On.RoR2.CharacterMotor.PreMove += (orig, motor, dt) => {
                 // The original PreMove runs first. Only the motor's authority drives wall running.
-                orig(motor, dt); var w = ((Component)motor).GetComponent<WallRun>();
+                orig(motor, dt); var w = motor.GetComponent<WallRun>();
                 if (w && motor.hasEffectiveAuthority) w.Drive(dt);
             };
         }
@@ -181,13 +181,13 @@ namespace HiruzenMod
             // at chest height.  Run probes must meet something whose outward direction still carries along
             // the same wall, so remain disconnected once the body has genuinely separated from that face.
             float best = float.MaxValue; bool found = false;
-            for (int dir = 0; dir < 5; dir++) {
+            for (int probe = 0; probe < 5; probe++) {
                 // The origin is lifted 0.12 off the face so the cast does not start inside the
                 // wall collider, which SphereCast would miss.
-                Vector3 origin = body.corePosition + wallNormal * 0.12f + (dir == 1 ? TravelDirection * .5f : Vector3.zero);
+                Vector3 origin = body.corePosition + wallNormal * 0.12f + (probe == 1 ? TravelDirection * .5f : Vector3.zero);
                 // Probe 0 goes straight in, 1 goes straight in from 0.5 ahead, 2 angles forward, 3
                 // angles back and 4 angles up along the wall.
-                Vector3 sample = -wallNormal + (dir == 2 ? TravelDirection * .6f : dir == 3 ? -TravelDirection * .45f : dir == 4 ? surfaceUp * .35f : Vector3.zero);
+                Vector3 sample = -wallNormal + (probe == 2 ? TravelDirection * .6f : probe == 3 ? -TravelDirection * .45f : probe == 4 ? surfaceUp * .35f : Vector3.zero);
                 if (Physics.SphereCast(origin, .22f, sample.normalized, out RaycastHit candidate, 1.35f,
                     LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && candidate.normal.y >= -.65f && candidate.normal.y <= .7f && Vector3.Dot(candidate.normal, wallNormal) >= .45f) {
                     // Probe order is not a quality ranking.  Equal-distance forward/up/around contacts must lose
@@ -224,7 +224,7 @@ namespace HiruzenMod
             if (Running && axes.y < -.65f && Mathf.Abs(axes.x) < .35f) {
                 Detach(true); consumeJumpThisFrame = true; return;
             }
-            if (!Wall(out RaycastHit ray)) {
+            if (!Wall(out RaycastHit hit)) {
                 // Attachment opens an air-jump sample; reaching a crest must immediately decay into an
                 // ordinary jump rather than carrying wall locomotion onto the roof.
                 if (Running && Time.fixedTime - lastContact > 0.12f) {
@@ -239,19 +239,19 @@ namespace HiruzenMod
                 return;
             }
             // Attaching requires pushing into the wall, not merely brushing past it.
-            if (!Running && Vector3.Dot(input.moveVector, -ray.normal) < .35f) return;
+            if (!Running && Vector3.Dot(input.moveVector, -hit.normal) < .35f) return;
             // A face turned more than about 63° (acos 0.45) from the current wall ends the run
             // rather than being followed.
-            if (Running && Vector3.Dot(wallNormal, ray.normal) < .45f) { Detach(false); waitForRelease = true; return; }
-            Vector3 normal = Running ? Vector3.Slerp(wallNormal, ray.normal, 1f - Mathf.Exp(-Time.fixedDeltaTime * 20f)).normalized : ray.normal;
+            if (Running && Vector3.Dot(wallNormal, hit.normal) < .45f) { Detach(false); waitForRelease = true; return; }
+            Vector3 normal = Running ? Vector3.Slerp(wallNormal, hit.normal, 1f - Mathf.Exp(-Time.fixedDeltaTime * 20f)).normalized : hit.normal;
             if (!SetTravel(normal, axes)) { Detach(false); waitForRelease = true; consumeJumpThisFrame = true; return; }
             if (!Running) {
                 // Forced ungrounding keeps the motor from snapping back onto the floor on the
                 // attach frame.
                 motor.Motor.ForceUnground(.1f); Attached++;
-                Combat.Trace?.Invoke("WALL_ATTACH surface=" + ray.collider.name + " normal=" + ray.normal);
+                Combat.Trace?.Invoke("WALL_ATTACH surface=" + hit.collider.name + " normal=" + hit.normal);
             }
-            wallNormal = normal; ContactPoint = ray.point; SurfaceName = ray.collider.name; lastContact = Time.fixedTime; Running = true; consumeJumpThisFrame = true;
+            wallNormal = normal; ContactPoint = hit.point; SurfaceName = hit.collider.name; lastContact = Time.fixedTime; Running = true; consumeJumpThisFrame = true;
         }
 
         public bool OwnsJump() {
@@ -407,18 +407,18 @@ namespace HiruzenMod
                 if (!Combat.TargetBody(b, ownerBody) || !Contains(b.corePosition, 1f)) continue;
                 // Heavy targets are never displaced, only slowed for as long as they stay inside.
                 if (Combat.IsHeavy(b)) { b.AddTimedBuff(RoR2Content.Buffs.Slow80, .4f); continue; }
-                Vector3 fromCore = new Vector3(center.x, b.corePosition.y, center.z) - b.corePosition;
+                Vector3 toAxis = new Vector3(center.x, b.corePosition.y, center.z) - b.corePosition;
                 // Within 0.2 of the axis, the inward direction is zeroed to avoid dividing by a
                 // near-zero length.
-                float horizontal = fromCore.magnitude; Vector3 inward = horizontal < .2f ? Vector3.zero : fromCore / horizontal;
+                float horizontal = toAxis.magnitude; Vector3 inward = horizontal < .2f ? Vector3.zero : toAxis / horizontal;
                 Vector3 tangent = Vector3.Cross(Vector3.up, inward);
                 // Mass scaling: mass 100 gives 1.0. Mass 30 or less gives sqrt(3.33) ≈ 1.83,
                 // clamped to 1.4. Mass 1000 gives ≈ 0.32, and mass 2000 is clamped to 0.3.
-                float normal = Mathf.Clamp(Mathf.Sqrt(100f / Mathf.Max(30f, Combat.Mass(b))), .3f, 1.4f);
+                float massScale = Mathf.Clamp(Mathf.Sqrt(100f / Mathf.Max(30f, Combat.Mass(b))), .3f, 1.4f);
                 float lift = b.corePosition.y < center.y + 4.5f ? 7f : 1.5f;
                 // Inward pull tapers to zero inside 2 m of the axis. Opening raises inward pull
                 // from 13 to 22 and drops lift.
-                Vector3 desired = (inward * (opening ? 22f : 13f) * Mathf.Clamp01(horizontal / 2f) + tangent * 8f + Vector3.up * (opening ? 0f : lift)) * normal;
+                Vector3 desired = (inward * (opening ? 22f : 13f) * Mathf.Clamp01(horizontal / 2f) + tangent * 8f + Vector3.up * (opening ? 0f : lift)) * massScale;
                 if (b.characterMotor) {
                     var m = b.characterMotor;
                     // A grounded controller can kinematically erase the very lift the collapse relies on.

@@ -24,7 +24,7 @@ namespace HiruzenMod
         public EarthWall wall;
         CharacterBody body;
         bool inside;
-        float nextBubble;
+        float nextRipple;
         Vector3 lastLocal;
         float dripUntil;
         float nextDrip;
@@ -60,7 +60,7 @@ namespace HiruzenMod
                 inside = inNow;
                 // Pushes the first ripple back 0.25 s so it does not land on top of the crossing
                 // burst.
-                nextBubble = Time.time + 0.25f;
+                nextRipple = Time.time + 0.25f;
                 // Drips run for 0.6 s, the first one on this same frame; at one per 0.1 s that is
                 // about six.
                 if (!inNow) { dripUntil = Time.time + 0.6f; nextDrip = Time.time; }
@@ -70,9 +70,9 @@ namespace HiruzenMod
                 nextDrip = Time.time + 0.1f;
                 Fx.Debris(body.corePosition + UnityEngine.Random.insideUnitSphere * 0.35f, 0.25f, 2, 0.4f, 0.32f, 0.6f, null);
             }
-            if (inside && Time.time >= nextBubble)
+            if (inside && Time.time >= nextRipple)
             {
-                nextBubble = Time.time + 0.28f;
+                nextRipple = Time.time + 0.28f;
                 Ripple(l, 1f, 0.45f, 0.7f, 0.55f);
                 Ripple(l, -1f, 0.45f, 0.7f, 0.55f);
             }
@@ -202,9 +202,8 @@ namespace HiruzenMod
             // 0.6.
             float s = Mathf.Min(Mathf.Lerp(size0, size1, e), camDist * 0.3f);
             transform.localScale = Vector3.one * s;
-            float d = cam ? Vector3.Distance(cam.transform.position, transform.position) : 10f;
             // Invisible within 2.5 units of the camera, full at 5.5; at 4 units it is half.
-            float eye = Mathf.Clamp01((d - 2.5f) / 3f);
+            float eye = Mathf.Clamp01((camDist - 2.5f) / 3f);
             // Fades in over the first 12% of life, then falls off as (1 - t)^1.4.
             float a = alpha * Mathf.Clamp01(t / 0.12f) * Mathf.Pow(1f - t, 1.4f) * eye;
             r.GetPropertyBlock(mb); mb.SetColor("_TintColor", new Color(color.r, color.g, color.b, a)); r.SetPropertyBlock(mb);
@@ -579,18 +578,17 @@ namespace HiruzenMod
                 if (!g) continue;
                 // Full while any stock remains, otherwise the recharge fraction, e.g. 3 s into a 6
                 // s cooldown gives 0.5; a zero interval counts as full.
-                float f = g.stock > 0 ? 1f : (g.finalRechargeIntervalSafe() > 0f ? Mathf.Clamp01(g.rechargeStopwatch / g.finalRechargeIntervalSafe()) : 1f);
+                float f = g.stock > 0 ? 1f : (g.CalculateFinalRechargeInterval() > 0f ? Mathf.Clamp01(g.rechargeStopwatch / g.CalculateFinalRechargeInterval()) : 1f);
                 fill[i].fillAmount = f;
                 Color c = PlaceholderIcons.ElementColor(i);
                 // Dimmed to 55% while the element has no stock.
                 fill[i].color = g.stock > 0 ? c : c * 0.55f;
-                bool cur2 = i == cur;
-                frame[i].color = cur2 ? new Color(1, 1, 1, 0.95f) : new Color(0, 0, 0, 0.8f);
+                bool isCurrent = i == cur;
+                frame[i].color = isCurrent ? new Color(1, 1, 1, 0.95f) : new Color(0, 0, 0, 0.8f);
                 // The current pip grows to 14 px and still leaves 1.5 px to each neighbour.
-                frame[i].rectTransform.sizeDelta = new Vector2(cur2 ? 14f : 11f, cur2 ? 14f : 11f);
+                frame[i].rectTransform.sizeDelta = new Vector2(isCurrent ? 14f : 11f, isCurrent ? 14f : 11f);
             }
         }
     }
 
-    public static class SkillExt { public static float finalRechargeIntervalSafe(this GenericSkill s) { return s.CalculateFinalRechargeInterval(); } }
 }

@@ -170,9 +170,8 @@ namespace HiruzenMod
             // Foam band sitting at the rim, orbiting and rising
             foam = Fx.Particles(transform, Fx.SmokeMat, new Color(0.92f, 0.97f, 1f, 0.7f), 1.6f, 0.9f, 1f, 160);
             ParticleSystem.ShapeModule fsh = foam.shape; fsh.shapeType = ParticleSystemShapeType.Circle;
-            // 8.5 repeats the radius used in Update. These emitters keep their shape radius from
-            // Start, so they must change together.
-            fsh.radius = 8.5f * 0.95f; fsh.radiusThickness = 0.15f; fsh.rotation = new Vector3(-90f, 0f, 0f);
+            // The radius used in Update. These emitters keep their shape radius from Start.
+            fsh.radius = VortexActor.Radius * 0.95f; fsh.radiusThickness = 0.15f; fsh.rotation = new Vector3(-90f, 0f, 0f);
             ParticleSystem.VelocityOverLifetimeModule fvol = foam.velocityOverLifetime;
             fvol.enabled = true; fvol.orbitalY = new ParticleSystem.MinMaxCurve(3.2f); fvol.y = new ParticleSystem.MinMaxCurve(1.2f);
             // Local space keeps the foam with the object as it orbits.
@@ -189,13 +188,13 @@ namespace HiruzenMod
             drops.Play();
             // Mist ring where air meets pond
             mist = Fx.Particles(transform, Fx.SmokeMat, new Color(0.8f, 0.9f, 1f, 0.22f), 5f, 1.8f, 1.5f, 40);
-            ParticleSystem.ShapeModule msh = mist.shape; msh.shapeType = ParticleSystemShapeType.Circle; msh.radius = 8.5f * 1.05f; msh.rotation = new Vector3(-90f, 0f, 0f);
+            ParticleSystem.ShapeModule msh = mist.shape; msh.shapeType = ParticleSystemShapeType.Circle; msh.radius = VortexActor.Radius * 1.05f; msh.rotation = new Vector3(-90f, 0f, 0f);
             ParticleSystem.MainModule mm = mist.main; mm.loop = true;
             mist.GetComponent<ParticleSystemRenderer>().maxParticleSize = 0.3f;
             mist.Play();
             // White crests spinning around the rim - they read as the surface swirl
             crest = Fx.Particles(transform, Fx.AlphaSoft, new Color(0.95f, 1f, 1f, 0.85f), 0.5f, 0.7f, 5f, 160);
-            ParticleSystem.ShapeModule csh = crest.shape; csh.shapeType = ParticleSystemShapeType.Circle; csh.radius = 8.5f;
+            ParticleSystem.ShapeModule csh = crest.shape; csh.shapeType = ParticleSystemShapeType.Circle; csh.radius = VortexActor.Radius;
             csh.radiusThickness = 0.05f; csh.rotation = new Vector3(-90f, 0f, 0f);
             ParticleSystem.VelocityOverLifetimeModule cvol = crest.velocityOverLifetime;
             cvol.enabled = true; cvol.orbitalY = new ParticleSystem.MinMaxCurve(4f); cvol.radial = new ParticleSystem.MinMaxCurve(3f);
@@ -212,7 +211,7 @@ namespace HiruzenMod
             Texture2D spr = Media.Texture("water_spray.png");
             spray = Fx.Particles(transform, Fx.AlphaTex(spr ? spr : Fx.Soft), new Color(0.7f, 0.88f, 1f, 0.85f), 0.8f, 1f, 6f, 160);
             ParticleSystem.EmissionModule sem = spray.emission; sem.rateOverTime = 70f;
-            ParticleSystem.ShapeModule ssh = spray.shape; ssh.shapeType = ParticleSystemShapeType.Circle; ssh.radius = 8.5f * 0.7f;
+            ParticleSystem.ShapeModule ssh = spray.shape; ssh.shapeType = ParticleSystemShapeType.Circle; ssh.radius = VortexActor.Radius * 0.7f;
             ssh.rotation = new Vector3(-90f, 0f, 0f);
             ParticleSystem.VelocityOverLifetimeModule svol = spray.velocityOverLifetime;
             svol.enabled = true; svol.orbitalY = new ParticleSystem.MinMaxCurve(2.4f);
@@ -229,8 +228,8 @@ namespace HiruzenMod
             // GameObject.
             if (!actor) { Destroy(this); return; }
             float age = actor.Age;
-            float radius = 8.5f;
-            float depth = 14f;                     // funnel height
+            float radius = VortexActor.Radius;
+            float depth = VortexActor.Height;                     // funnel height
             float grow = Mathf.Clamp01(age / 0.45f);
             // Height lags the width. collapse stays 0 until age 0.27 and reaches 1 at 0.72. At age
             // 0.5, (0.23 / 0.45) = 0.51, which smoothsteps to about 0.52.
@@ -238,10 +237,10 @@ namespace HiruzenMod
 
             // fade runs 0 to 1 over ages 5.3 to 5.7; vein then takes over, so the funnel narrows
             // and sinks first and only then fades out.
-            float fade = Mathf.Clamp01((age - 5.3f) / (5.7f - 5.3f)); // funnel narrows and sinks before the break-up
+            float fade = Mathf.Clamp01((age - VortexActor.VortexEnd) / (VortexActor.CollapseEnd - VortexActor.VortexEnd)); // funnel narrows and sinks before the break-up
             // vein runs 0 to 1 over ages 5.7 to 5.95. Every alpha and scale that uses (1 - vein)
             // reaches zero at 5.95.
-            float vein = Mathf.Clamp01((age - 5.7f) / 0.25f); // last beat: everything breaks up together
+            float vein = Mathf.Clamp01((age - VortexActor.CollapseEnd) / 0.25f); // last beat: everything breaks up together
             // Lightning shows only once age passes electrifyTime, even if electrified is already
             // set.
             bool thunder = actor.electrified && age >= actor.electrifyTime;
@@ -288,8 +287,8 @@ namespace HiruzenMod
             ParticleSystem.EmissionModule em = spray.emission;
             // Spray stops at 5.7, the same moment vein starts, so no new water appears during the
             // break-up.
-            em.rateOverTime = (age < 5.7f) ? 90f * collapse : 0f;
-            bool act = age < 5.7f;
+            em.rateOverTime = (age < VortexActor.CollapseEnd) ? 90f * collapse : 0f;
+            bool act = age < VortexActor.CollapseEnd;
             // Foam + extras run out the same window as the spray
             ParticleSystem.EmissionModule fem = foam.emission; fem.rateOverTime = act ? 120f * grow : 0f;
             ParticleSystem.EmissionModule dem = drops.emission; dem.rateOverTime = act ? 110f * collapse : 0f;
