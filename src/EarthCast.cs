@@ -36,7 +36,7 @@ namespace HiruzenMod
                 Vector3 p = characterBody.footPosition + dir * 8.5f;
                 // With TryGround's own 1.5 m, the probe starts 5.5 m above the point. When it
                 // finds no ground, the unadjusted point is used.
-                if (Combat.TryGround(p + Vector3.up * 4f, 12f, out Vector3 g)) p = g;
+                if (Combat.TryGround(p + Vector3.up * 4f, 12f, out Vector3 ground)) p = ground;
                 MudSpew.Begin(characterBody, p, dir);
             }
             if (!fired && fixedAge >= Seal)
@@ -56,8 +56,8 @@ namespace HiruzenMod
         private void RefundElement()
         {
             ElementController ec = GetComponent<ElementController>();
-            // Skill slot 4 holds the element stock.
-            GenericSkill s = ec ? ec.Skills[4] : null;
+            // The Earth skill holds the element stock.
+            GenericSkill s = ec ? ec.Skills[(int)Element.Earth] : null;
             if (s) s.AddOneStock();
         }
 

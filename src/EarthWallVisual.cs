@@ -69,7 +69,7 @@ namespace HiruzenMod
                 // Probes ground 6.24 either side of centre (0.4 × Width). One grounded edge is
                 // enough to place the wall.
                 foreach (float s in new[] { -6.24f, 6.24f })
-                    if (Combat.TryGround(c + across * s + Vector3.up * 4f, 12f, out var gg)) supported++;
+                    if (Combat.TryGround(c + across * s + Vector3.up * 4f, 12f, out _)) supported++;
                 if (supported < 1) continue;
                 if (!spawn) return true;
                 GameObject wall = UnityEngine.Object.Instantiate(Prefab, c, Quaternion.LookRotation(fwd));
@@ -111,7 +111,7 @@ namespace HiruzenMod
         public bool InBox(Vector3 p, float pad)
         {
             Vector3 q = Quaternion.Inverse(rot) * (p - center);
-            return Mathf.Abs(q.x) < Width * 0.5f + pad && q.y > -1f - pad && q.y < Height + pad && Mathf.Abs(q.z) < WScale + pad;
+            return Mathf.Abs(q.x) < Width * 0.5f + pad && q.y > -1f - pad && q.y < Height + pad && Mathf.Abs(q.z) < Thick * 0.5f + pad;
         }
         private void FixedUpdate()
         {
@@ -191,11 +191,11 @@ namespace HiruzenMod
         }
         private void DeleteProjectiles()
         {
-            // The box is centred Height/2 (9.3) above the base, with half-extents 8.2 × Hold (9.7)
+            // The box is centred Height/2 (9.3) above the base, with half-extents 8.2 × 9.7
             // × 1.9. It covers about y -0.4 to 19.0 and reaches a little past the 7.8 half-width.
             // Only the first 64 hits land in the shared buffer on each scan.
             int n = Physics.OverlapBoxNonAlloc(transform.position + rot * (Vector3.up * Height * 0.5f),
-                new Vector3(8.2f, Hold, 1.9f), buf, rot,
+                new Vector3(8.2f, 9.7f, 1.9f), buf, rot,
                 LayerIndex.projectile.mask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {
@@ -249,7 +249,7 @@ namespace HiruzenMod
         public override bool OnSerialize(NetworkWriter w, bool initial)
         { w.Write(center); w.Write(rot); w.Write(startTime); w.Write(molten); w.Write(moltenAt); w.Write((int)team); w.Write(owner); return true; }
         public override void OnDeserialize(NetworkReader r, bool initial)
-        { center = r.ReadVector3(); rot = r.ReadQuaternion(); startTime = r.ReadSingle(); molten = r.ReadBoolean(); moltenAt = r.ReadSingle(); team = (TeamIndex)(sbyte)r.ReadInt32(); owner = r.ReadGameObject(); }
+        { center = r.ReadVector3(); rot = r.ReadQuaternion(); startTime = r.ReadSingle(); molten = r.ReadBoolean(); moltenAt = r.ReadSingle(); team = (TeamIndex)r.ReadInt32(); owner = r.ReadGameObject(); }
     }
     public sealed class WallLook : MonoBehaviour
     {
@@ -264,7 +264,6 @@ namespace HiruzenMod
         static string tex;
         bool shownMolten;
         const bool OwnerSeeThrough = false;
-        const float WS = 1.3f;
         MaterialPropertyBlock fadeBlock;
         bool ownerView;
         static Mesh GradientMesh(Mesh src)
@@ -335,14 +334,14 @@ namespace HiruzenMod
                 var r = go.AddComponent<MeshRenderer>(); r.sharedMaterial = rock;
                 go.transform.localPosition = s.Item1; go.transform.localRotation = Quaternion.Euler(0f, s.Item3, 0f);
                 // The mirrored slab gets a negative x scale.
-                go.transform.localScale = new Vector3((s.Item4 ? -s.Item2 : s.Item2) * WS, s.Item2 * 1.15f * 3, s.Item2 * 1.7f * 1.18f);
+                go.transform.localScale = new Vector3((s.Item4 ? -s.Item2 : s.Item2) * EarthWall.WScale, s.Item2 * 1.15f * EarthWall.HScale, s.Item2 * 1.7f * 1.18f);
                 if (s.Item4) r.sharedMaterial = rock;
                 slabs.Add(go.transform); basePos.Add(s.Item1);
                 int i = slabs.Count - 1;
                 var cmat = Fx.Additive(Cracks);
                 cmat.SetColor("_TintColor", new Color(1f, 0.5f, 0.12f, 1f));
-                cmat.SetInt("_ZTest", 4);
-                cmat.mainTextureScale = new Vector2(new[] { 1.7f, 2.3f, WS }[i % 3], new[] { 1.5f, 1.9f, 1.2f }[i % 3]);
+                cmat.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.LessEqual);
+                cmat.mainTextureScale = new Vector2(new[] { 1.7f, 2.3f, 1.3f }[i % 3], new[] { 1.5f, 1.9f, 1.2f }[i % 3]);
                 cmat.mainTextureOffset = new Vector2(new[] { 0.13f, 0.58f, 0.37f }[i % 3], new[] { 0.71f, 0.22f, 0.46f }[i % 3]);
                 var ov = new GameObject("SlabCracks");
                 ov.transform.SetParent(go.transform, false);
@@ -357,8 +356,8 @@ namespace HiruzenMod
             Fx.Debris(transform.position + transform.right * -4f, 3.5f, 10, 10f, 1f, 1f);
             Fx.Debris(transform.position + transform.right * 4f, 3.5f, 10, 10f, 1f, 1f);
             Fx.Debris(transform.position, 3f, 8, 12f, 1f, 1f);
-            dust = Fx.Particles(transform, Fx.SmokeMat, new Color(0.66f, 0.58f, 0.48f, 0.5f), 2.8f, WS, 3f, 60);
-            var shd = dust.shape; shd.shapeType = ParticleSystemShapeType.Box; shd.scale = new Vector3(15.6f, 0.3f, 2f);
+            dust = Fx.Particles(transform, Fx.SmokeMat, new Color(0.66f, 0.58f, 0.48f, 0.5f), 2.8f, 1.3f, 3f, 60);
+            var shd = dust.shape; shd.shapeType = ParticleSystemShapeType.Box; shd.scale = new Vector3(EarthWall.Width, 0.3f, 2f);
             var main = dust.main; main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.28f);
             dust.Emit(26);
             embers = Fx.Particles(transform, Fx.Glow, new Color(1f, 0.6f, 0.2f), 0.32f, 1.6f, 1.6f, 90);

@@ -54,9 +54,9 @@ namespace HiruzenMod
         public CharacterBody LastAttacker;
 
         public CharacterBody EnmaBody
-            => (bool)enma ? enma.GetBody() : null;
+            => enma ? enma.GetBody() : null;
 
-        bool Authority => (bool)body && body.hasEffectiveAuthority;
+        bool Authority => body && body.hasEffectiveAuthority;
 
         /// <summary>
         /// The authority trusts its own predicted form for 1.2s after a swap, then falls back to
@@ -132,7 +132,7 @@ namespace HiruzenMod
             }
             // A second deploy while the body exists only re-marks Monkey. It spawns nothing, draws
             // no reward and keeps the existing grace window.
-            if ((bool)enma && enma.GetBody())
+            if (enma && enma.GetBody())
             {
                 // Already deployed: just (re)sync form.
                 syncForm = Form.Monkey;
@@ -159,7 +159,7 @@ namespace HiruzenMod
                 useAmbientLevel = false,
                 teamIndexOverride = body.teamComponent.teamIndex
             };
-            if (Tuning.EnmaInheritItems.Value && (bool)body.inventory)
+            if (Tuning.EnmaInheritItems.Value && body.inventory)
             {
                 summon.inventoryToCopy = body.inventory;
                 summon.inventoryItemCopyFilter = CopyFilter;
@@ -171,7 +171,7 @@ namespace HiruzenMod
                 return;
             }
             CharacterBody enmaBody = enma.GetBody();
-            EnmaBrain brain = (bool)enmaBody
+            EnmaBrain brain = enmaBody
                 ? enmaBody.GetComponent<EnmaBrain>()
                 : null;
 
@@ -188,7 +188,7 @@ namespace HiruzenMod
             }
 
             //  Live item sync.
-            if ((bool)body.inventory)
+            if (body.inventory)
             {
                 // Removing before adding keeps repeated deploys from stacking duplicate handlers
                 // on the inventory event.
@@ -230,10 +230,10 @@ namespace HiruzenMod
             {
                 return;
             }
-            if ((bool)enma)
+            if (enma)
             {
                 CharacterBody enmaBody = enma.GetBody();
-                if ((bool)enmaBody)
+                if (enmaBody)
                 {
                     // The fraction is banked here and given to the next summon through
                     // EnmaBrain.Init.
@@ -254,7 +254,7 @@ namespace HiruzenMod
                 syncForm = Form.Staff;
                 SetDirtyBit(1);
             }
-            if (smoke && (bool)body)
+            if (smoke && body)
             {
                 Fx.Emit(Fx.CastFlash, body.corePosition + Vector3.up * 0.3f, 2.2f, body.corePosition, 0f, new Color(1f, 0.85f, 0.5f, 1f));
             }
@@ -275,7 +275,7 @@ namespace HiruzenMod
             lockSerial++;
             SetDirtyBit(1);
             Fx.Emit(Fx.Smoke, where, 1.6f, where, 0f);
-            if ((bool)body)
+            if (body)
             {
                 Fx.Emit(Fx.CastFlash, body.corePosition, 2.4f, body.corePosition, 0f, new Color(1f, 0.85f, 0.5f, 1f));
             }
@@ -328,7 +328,7 @@ namespace HiruzenMod
             GenericSkill utilSlot = loc.utility;
             // Stock and recharge are read before the override change and written back after. A
             // swap therefore neither refills nor drains Vault or Feint.
-            bool persist = (bool)utilSlot && (
+            bool persist = utilSlot && (
                 utilSlot.skillDef == SkillSetup.Vault
                 || utilSlot.skillDef == SkillSetup.Feint);
             int stock = persist ? utilSlot.stock : 0;
@@ -386,7 +386,7 @@ namespace HiruzenMod
             if (!body.healthComponent.alive)
             {
                 // If Hiruzen dies, Enma is recalled without effects.
-                if ((bool)enma || syncForm != Form.Staff)
+                if (enma || syncForm != Form.Staff)
                 {
                     ServerRecall(false);
                 }
@@ -397,7 +397,7 @@ namespace HiruzenMod
             // health reset.
             if (syncForm == Form.Monkey && Time.time > deployGraceUntil)
             {
-                CharacterBody enmaBody = (bool)enma ? enma.GetBody() : null;
+                CharacterBody enmaBody = enma ? enma.GetBody() : null;
                 if (!enmaBody)
                 {
                     enma = null;
@@ -409,7 +409,7 @@ namespace HiruzenMod
 
         void OnDestroy()
         {
-            if (NetworkServer.active && (bool)enma)
+            if (NetworkServer.active && enma)
             {
                 // DestroyBody + Destroy, never TrueKill.
                 enma.DestroyBody();

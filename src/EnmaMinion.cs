@@ -357,7 +357,7 @@ namespace HiruzenMod
                 if (score > heavyScore) { heavyScore = score; heavy = b; }
             }
             // an enemy near the aim point keeps the aim point; otherwise land on the densest cluster
-            var at = near > 0 || !(bool)heavy ? p : heavy.footPosition;
+            var at = near > 0 || !heavy ? p : heavy.footPosition;
             // The landing is capped at 32 from the current position so the arc stays within
             // StartLeap's timing range.
             if ((at - body.footPosition).sqrMagnitude > 32f * 32f)
@@ -371,7 +371,7 @@ namespace HiruzenMod
         bool Combatant(CharacterBody b)
         {
             return b && Combat.TargetBody(b, body) && b.teamComponent && b.teamComponent.teamIndex != TeamIndex.Neutral
-                && (int)b.teamComponent.teamIndex != -1;
+                && b.teamComponent.teamIndex != TeamIndex.None;
         }
 
         /// <summary>
@@ -389,8 +389,8 @@ namespace HiruzenMod
                 swinging = true;
             // a wider leash around the owner while he is attacking
             float leash = swinging ? 30f : 22f;
-            CharacterBody recent = null, defend = null;
-            float recentD = float.MaxValue, defendD = float.MaxValue;
+            CharacterBody nearest = null, defend = null;
+            float nearestD = float.MaxValue, defendD = float.MaxValue;
             if (ignoreUntil.Count > 24)
             {
                 var stale = new List<CharacterBody>();
@@ -413,12 +413,12 @@ namespace HiruzenMod
                 var ai = b.master ? b.master.GetComponent<BaseAI>() : null;
                 if (ai && ai.currentEnemy != null && ai.currentEnemy.gameObject == owner.gameObject && oD < leash * leash
                     && oD < defendD && !defend) { defendD = oD; defend = b; }
-                if (d < recentD) { recentD = d; recent = b; }
+                if (d < nearestD) { nearestD = d; nearest = b; }
             }
             defending = defend != null;
             // This counts switches onto a defended target, not steps spent defending.
             if (defending && defend != Target) Defends++;
-            return defend != null ? defend : recent;
+            return defend != null ? defend : nearest;
         }
 
         /// <summary>

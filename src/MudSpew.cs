@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace HiruzenMod
 {
-    // Specialist 3: tar. Stream and head thrust share one clock; a brown sheen runs over the core;
+    // Tar. Stream and head thrust share one clock; a brown sheen runs over the core;
     // blobs shed along the stream, a splash on landing and a ground pool that fades out.
     public sealed class MudSpew : MonoBehaviour
     {
