@@ -58,13 +58,13 @@ namespace HiruzenMod
             var aim = GetAimRay();
             var mouth = Mouth();
             // impact point first, then the direction is re-taken from the mouth toward it
-            var fa = aim.direction;
-            Vector3 end = Combat.AimHit(aim, characterBody, 60f, out var fah, true)
-                ? fah.point : aim.GetPoint(FrontRange);
-            fa = (end - mouth).normalized;
+            var flameDir = aim.direction;
+            Vector3 end = Combat.AimHit(aim, characterBody, 60f, out var aimHit, true)
+                ? aimHit.point : aim.GetPoint(FrontRange);
+            flameDir = (end - mouth).normalized;
             // front latches. Once a gale zone is crossed, the wider, longer cone and the 1.25
             // bonus last for the rest of the channel.
-            GaleZone zone = GaleZone.Crossing(mouth, fa, Range);
+            GaleZone zone = GaleZone.Crossing(mouth, flameDir, Range);
             if (zone && !front)
             {
                 front = true;
@@ -83,7 +83,7 @@ namespace HiruzenMod
                 // with its own id from 2000 to 2004.
                 for (int s = -2; s <= 2; s++)
                 {
-                    var dir = Quaternion.AngleAxis(s * 12f, Vector3.up) * fa;
+                    var dir = Quaternion.AngleAxis(s * 12f, Vector3.up) * flameDir;
                     Fx.Emit(Fx.AirBlade, mouth + dir * FrontRange, 0.72727275f, mouth + dir * 1.5f, 2000 + s + 2);
                 }
             }
@@ -100,7 +100,7 @@ namespace HiruzenMod
                 // There are seven ticks per second. The coefficient runs from 0.35 cold to 1.2
                 // hot, and 1.5 hot on a front. Ignite starts above heat 0.35, about 0.83 s after
                 // entry.
-                nextTick = fixedAge + 0.14285715f;
+                nextTick = fixedAge + 1f / 7f;
                 ticks++;
                 float c = (0.35f + 0.85f * heat) * (front ? 1.25f : 1f);
                 total += c;
@@ -112,7 +112,7 @@ namespace HiruzenMod
                 var seen = new HashSet<HealthComponent>();
                 // This sphere only gathers candidates. Distance and the cone below do the real
                 // filtering.
-                foreach (var h in Combat.Around(characterBody, mouth + fa * range * 0.5f, range * 0.5f + 3f, false))
+                foreach (var h in Combat.Around(characterBody, mouth + flameDir * range * 0.5f, range * 0.5f + 3f, false))
                 {
                     if (!seen.Add(h.healthComponent)) continue;
                     var p = Combat.Point(h, mouth);
@@ -121,11 +121,11 @@ namespace HiruzenMod
                     if (dist > range) continue;
                     // the cone is widened near the mouth so close targets just below the stream still count
                     float maxDeg = beamAngle + Mathf.Rad2Deg * Mathf.Atan2(1.2f, Mathf.Max(dist, 1f));
-                    if (dist > 1.2f && Vector3.Angle(off, fa) > maxDeg) continue;
+                    if (dist > 1.2f && Vector3.Angle(off, flameDir) > maxDeg) continue;
                     if (!Combat.Visible(mouth, p)) continue;
-                    Combat.Deal(characterBody, h, p, c, TickProc, crit, fa * 120f, heat > 0.35f ? DamageType.IgniteOnHit : DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary);
+                    Combat.Deal(characterBody, h, p, c, TickProc, crit, flameDir * 120f, heat > 0.35f ? DamageType.IgniteOnHit : DamageType.Generic, null, DamageColorIndex.Default, DamageSource.Secondary);
                 }
-                var wall = EarthWall.HitBy(mouth, fa, range);
+                var wall = EarthWall.HitBy(mouth, flameDir, range);
                 if (wall) wall.Superheat(characterBody);
             }
             // The state ends at Seal + Channel. Only the authority advances it.

@@ -89,8 +89,8 @@ namespace HiruzenMod
             // For example, lo 4.5 and hi 7 with SprX 1.2 and SprY 0.84 give X 5.4..8.4 and Y
             // 3.78..5.88. This only takes effect on systems with startSize3D on, which Build sets
             // for body, billow and core.
-            m.startSizeX = new ParticleSystem.MinMaxCurve(lo * 1.0f * SprX, hi * 1.0f * SprX);
-            m.startSizeY = new ParticleSystem.MinMaxCurve(lo * 1.0f * SprY, hi * 1.0f * SprY);
+            m.startSizeX = new ParticleSystem.MinMaxCurve(lo * SprX, hi * SprX);
+            m.startSizeY = new ParticleSystem.MinMaxCurve(lo * SprY, hi * SprY);
             m.startSizeZ = 1f;
         }
 
@@ -181,7 +181,7 @@ namespace HiruzenMod
             // At h 0 the body is 4.5..7 before aspect, at h 1 it is 7..11. Its rate goes from Rate
             // to 2×Rate.
             Wide(m, 4.5f + 2.5f * h, 7f + 4f * h);
-            { var e = body.emission; e.rateOverTime = Rate * (1f + h * 1.0f); }
+            { var e = body.emission; e.rateOverTime = Rate * (1f + h); }
             // the cone widens with heat
             { var sh = body.shape; sh.angle = fr ? 36f : Cone + ConeHeat * h; }
             var b = billow.main;
@@ -215,30 +215,30 @@ namespace HiruzenMod
 
             var tip = Color.Lerp(red, orange, h);    // the envelope, wrapping around
 
-            Color t1 = Color.Lerp(deep, yellow, h);  // tail
-            Color t2 = Color.Lerp(deep, red, h);     // scarlet head
-            Color t4 = Color.Lerp(smokeC, deep, h);  // dark edge
+            Color tail = Color.Lerp(deep, yellow, h);  // tail
+            Color head = Color.Lerp(deep, red, h);     // scarlet head
+            Color edge = Color.Lerp(smokeC, deep, h);  // dark edge
 
             // the body ends in the smoke colour
             var ct = body.colorOverLifetime;
             ct.enabled = true;
             // The body is born transparent, is most opaque at 0.45 of its life, and fades to
             // nothing by its end.
-            ct.color = G(new[] { tip, t1, t2, t4, smokeC },
+            ct.color = G(new[] { tip, tail, head, edge, smokeC },
                 new[] { 0f, 0.30f, 0.55f, 0.80f, 1f },
                 new[] { 0f, 0.20f, 0.75f, 0.80f, 0.55f, 0f },
                 new[] { 0f, 0.10f, 0.22f, 0.45f, 0.80f, 1f });
 
             var ct2 = billow.colorOverLifetime;
             ct2.enabled = true;
-            ct2.color = G(new[] { t2, t4, smokeC },
+            ct2.color = G(new[] { head, edge, smokeC },
                 new[] { 0f, 0.5f, 1f },
                 new[] { 0f, 0.6f, 0.45f, 0f },
                 new[] { 0f, 0.20f, 0.70f, 1f });
 
             var ct3 = roll.colorOverLifetime;
             ct3.enabled = true;
-            ct3.color = G(new[] { t1, t2, t4, deep },
+            ct3.color = G(new[] { tail, head, edge, deep },
                 new[] { 0f, 0.35f, 0.7f, 1f },
                 new[] { 0f, 0.7f, 0.55f, 0f },
                 new[] { 0f, 0.20f, 0.70f, 1f });

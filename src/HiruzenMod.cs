@@ -11,9 +11,6 @@ using UnityEngine.Networking;
 
 namespace HiruzenMod
 {
-// ===== source: HiruzenMod/States/LightningCast.cs =====
-#region LightningCast.cs
-
 public sealed class LightningCast : BaseSkillState
 {
 	const float Duration = 0.4f, Release = 0.15f;
@@ -116,7 +113,7 @@ public sealed class LightningCast : BaseSkillState
 		Combat.Deal(owner, primary, end, 6f * (primarySoaked ? 1.5f : 1f), 1f, crit, aim.direction * 600f, DamageType.Stun1s, null, DamageColorIndex.Default, DamageSource.Secondary);
 		ElectrifyAt(owner, end);
 
-		int chainMax = primarySoaked ? 8 : 3;
+		int chainMax = primarySoaked ? MaxChains : 3;
 		float reach = primarySoaked ? 16f : 10f;
 		// Each jump starts from the last struck point, so the chain can travel up to chainMax ×
 		// reach: 30 m dry, 128 m Soaked.
@@ -165,10 +162,6 @@ public sealed class LightningCast : BaseSkillState
 		return false;
 	}
 }
-#endregion
-
-// ===== source: HiruzenMod/Media.cs =====
-#region Media.cs
 
 // The extracted assets: character models with their skins, the clip table the whole kit
 // shares, and the icons.
@@ -377,5 +370,4 @@ public static class PlaceholderIcons
 		return t;
 	}
 }
-#endregion
 }

@@ -5,8 +5,7 @@ using UnityEngine.Networking;
 
 namespace HiruzenMod
 {
-    // Element casts: a bounded blast with that element's colour language. Each
-    // specialist replaces these with its own state; until then every primary is live.
+    // Element casts: a bounded blast with that element's colour language.
     public sealed class ElementPlaceholder : BaseSkillState
     {
         public int element;
@@ -82,7 +81,7 @@ namespace HiruzenMod
         }
     }
 
-    // Ninjutsu: a short launch in the move direction. Specialist 2 replaces this.
+    // Ninjutsu: a short launch in the move direction.
     public sealed class VaultPlaceholder : BaseSkillState
     {
         private bool launched;
@@ -120,7 +119,6 @@ namespace HiruzenMod
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
     }
 
-    // === final five ===
     public sealed class FiveStylePlaceholder : BaseSkillState
     {
         private const float Cast = 0.80f;

@@ -44,9 +44,9 @@ namespace HiruzenMod {
             // s, both before the 0.75 s exit.
             if (NetworkServer.active && !ringDone && fixedAge >= Seal) { ringDone = true; Ring(); }
             if (NetworkServer.active && !upDone && fixedAge >= UpAt) { upDone = true; Up(); }
-            if (isAuthority && base.fixedAge >= Duration) outer.SetNextStateToMain();
+            if (isAuthority && fixedAge >= Duration) outer.SetNextStateToMain();
         }
-        // one ring of blades at wave "w", every tier of that wave
+        // one ring of blades at the given wave, every tier of that wave
         void Wave(int wave) {
             Vector3 d = GetAimRay().direction;
             // Heading in degrees, with 0 along +Z; aiming along +X gives 90.
@@ -98,11 +98,11 @@ namespace HiruzenMod {
                 + " feet=" + characterBody.footPosition.ToString("F2")); return; }
             var set = new HashSet<HealthComponent>();
             Vector3 org = characterBody.corePosition + Vector3.up * 2.2f;
-            Slash(org, Vector3.up, UpRange, 1500, set, 1f, 5f); // straight up — drives the vertical
+            Slash(org, Vector3.up, UpRange, 1500, set, 1f, UpHitRadius); // straight up — drives the vertical
             for (int i = 0; i < 8; i++)  // rim, arcs 73°
-                Slash(org, Quaternion.Euler(-73f, i * 45f, 0) * Vector3.forward, UpRange, 1501 + i, set, 1f, 5f);
+                Slash(org, Quaternion.Euler(-73f, i * 45f, 0) * Vector3.forward, UpRange, 1501 + i, set, 1f, UpHitRadius);
             for (int i = 0; i < 8; i++)  // inner, interleaved, arcs 54°
-                Slash(org, Quaternion.Euler(-54f, i * 45f + 22.5f, 0) * Vector3.forward, UpRange, 1509 + i, set, 1f, 5f);
+                Slash(org, Quaternion.Euler(-54f, i * 45f + 22.5f, 0) * Vector3.forward, UpRange, 1509 + i, set, 1f, UpHitRadius);
         }
         void Slash(Vector3 c, Vector3 dir, float range, int code, HashSet<HealthComponent> set, float push, float radius) {
             Vector3 a = c + dir * 1.2f;                    // blade starts a little out from its origin
@@ -113,7 +113,7 @@ namespace HiruzenMod {
             // VacuumBlades does the hits after the state ends. The 0.08 s floor keeps a blade
             // starting against a wall from having zero flight.
             float fly = Mathf.Max(0.08f, Vector3.Distance(a, b) / Speed);
-            Fx.Emit(Fx.AirBlade, b, fly, a, code + (seed % 7) * 0f, null);
+            Fx.Emit(Fx.AirBlade, b, fly, a, code, null);
             VacuumBlades.Schedule(characterBody, a, b, Time.fixedTime + fly * 0.5f, Time.fixedTime + fly,
                 dir, set, push, radius);
         }
